@@ -1,0 +1,18 @@
+using UnityEngine;
+using Summon3D.Socket.Handlers;
+namespace Summon3D.Socket.Handlers {
+/// <summary>
+/// 战斗结束消息处理器
+/// </summary>
+    public class BattleEndHandler : IMessageHandler {
+        public void Handle(string json) {
+            Debug.Log("🏆 战斗结束");
+            if (Core.Singleton<Core.BattleManager>.Instance != null)
+            {
+                Core.Singleton<Core.BattleManager>.Instance.ProcessServerMessage(json);
+            }
+        }
+
+        public string MessageType => "battle:end";
+    }
+}

@@ -1,0 +1,19 @@
+using UnityEngine;
+using Summon3D.Socket.Handlers;
+namespace Summon3D.Socket.Handlers {
+/// <summary>
+/// 离开战斗房间消息处理器
+/// </summary>
+    public class BattleLeftHandler : IMessageHandler {
+        public void Handle(string json) {
+            var manager = WebSocketManager.Instance;
+            if (manager != null)
+            {
+                var battleId = manager.CurrentBattleId;
+                Debug.Log($"🏠 已离开战斗房间: {battleId}");
+            }
+        }
+
+        public string MessageType => "battle:left";
+    }
+}

@@ -1,0 +1,18 @@
+using UnityEngine;
+using Summon3D.Socket.Handlers;
+namespace Summon3D.Socket.Handlers {
+/// <summary>
+/// 战斗更新消息处理器
+/// </summary>
+    public class BattleUpdateHandler : IMessageHandler {
+        public void Handle(string json) {
+            Debug.Log("🔄 战斗更新");
+            if (Core.Singleton<Core.BattleManager>.Instance != null)
+            {
+                Core.Singleton<Core.BattleManager>.Instance.ProcessServerMessage(json);
+            }
+        }
+
+        public string MessageType => "battle:update";
+    }
+}
