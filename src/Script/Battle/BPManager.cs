@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Summon3D.Core;
 using Summon3D.Core.DataModels;
+using Summon3D.Socket.Messages;
 using NativeWebSocket;
 
 namespace Summon3D.Battle

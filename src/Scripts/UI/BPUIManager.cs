@@ -1,6 +1,7 @@
 using UnityEngine;
 using Summon3D.Battle;
 using Summon3D.Core.DataModels;
+using Summon3D.Socket.Messages;
 using Summon3D.Core;
 using UnityEngine.UI;
 using TMPro;

@@ -558,7 +558,7 @@ namespace Summon3D.UI
         /// <summary>
         /// 开始行动选择
         /// </summary>
-        public void StartActionSelection(int currentPositionId, List<int> moveablePositions, List<int> attackablePositions, System.Action<int, ActionType> onPositionSelected)
+        public void StartActionSelection(int currentPositionId, List<int> moveablePositions, List<int> attackablePositions, System.Action<int, Map.ActionType> onPositionSelected)
         {
             if (battleMapController != null)
             {
