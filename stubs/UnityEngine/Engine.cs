@@ -22,6 +22,9 @@ namespace UnityEngine
         private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         private static string pendingScene;
 
+        /// <summary>The objects at the top of the hierarchy, in the order they were made.</summary>
+        public static GameObject[] Roots => objects.Where(o => o.transform.parent == null).ToArray();
+
         /// <summary>Set by Application.Quit(); the host stops its loop when it sees it.</summary>
         public static bool QuitRequested { get; internal set; }
 

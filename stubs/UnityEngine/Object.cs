@@ -189,9 +189,14 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
+        /// <summary>An active object by name, or by a path from its root ("Root/Child/Grandchild").</summary>
         public static GameObject Find(string name)
         {
-            return Engine.objects.FirstOrDefault(go => go.name == name && go.activeInHierarchy);
+            if (!name.Contains('/')) return Engine.objects.FirstOrDefault(go => go.name == name && go.activeInHierarchy);
+            string[] path = name.TrimStart('/').Split('/', 2);
+            return Engine.objects.Where(go => go.transform.parent == null && go.name == path[0] && go.activeInHierarchy)
+                .Select(root => root.transform.Find(path[1])?.gameObject)
+                .FirstOrDefault(go => go != null && go.activeInHierarchy);
         }
     }
 
