@@ -431,7 +431,6 @@ namespace Summon3D.UI
                 if (markerData.markers != null)
                 {
                     // 转换为基于角色位置的相对坐标
-                    convertedMarkers.circle = ConvertAbsoluteToRelative(markerData.markers.square, centerX, centerY);
                     convertedMarkers.cross = ConvertAbsoluteToRelative(markerData.markers.cross, centerX, centerY);
                     convertedMarkers.star = ConvertAbsoluteToRelative(markerData.markers.star, centerX, centerY);
                     convertedMarkers.triangle = ConvertAbsoluteToRelative(markerData.markers.triangle, centerX, centerY);

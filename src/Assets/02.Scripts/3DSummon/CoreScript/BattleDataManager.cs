@@ -80,6 +80,7 @@ namespace Summon3D.Core
                 character.team = "left";
                 // 初始化下次行动值为0 (表示可以立即行动)
                 character.nextActionGlobalValue = 0;
+                SyncCharacterStats(character);
                 leftTeam.Add(character);
                 characterDict[character.heroID] = character;
             }
@@ -90,6 +91,7 @@ namespace Summon3D.Core
                 character.team = "right";
                 // 初始化下次行动值为0 (表示可以立即行动)
                 character.nextActionGlobalValue = 0;
+                SyncCharacterStats(character);
                 rightTeam.Add(character);
                 characterDict[character.heroID] = character;
             }

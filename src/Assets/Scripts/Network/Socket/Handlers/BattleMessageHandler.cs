@@ -90,6 +90,17 @@ namespace Summon3D.Socket.Handlers
                         HandleCharacterMarkers(json);
                         return true;
 
+                    case "action_error":
+                    case "action_character_selected":
+                    case "valid_positions":
+                    case "attack_info":
+                    case "attack_animation_finished":
+                        if (BattleManager.Instance != null)
+                        {
+                            BattleManager.Instance.ProcessServerMessage(json);
+                        }
+                        return true;
+
                     default:
                         return false;
                 }
