@@ -1546,6 +1546,7 @@ namespace Summon3D.Core
                 return;
             }
             Debug.Log($"[BattleManager] HandleSelectActionCharacter - 候选角色数量: {selectCharacterData.candidates.Length}");
+            if (!string.IsNullOrEmpty(selectCharacterData.battleId)) battleDataManager.SetBattleId(selectCharacterData.battleId);
 
             // 将候选角色移到行动条最前面
             if (UI.ActionBarController.Instance != null)
