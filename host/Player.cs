@@ -92,7 +92,8 @@ namespace Summon3D.Host
             if (go.GetComponent<Toggle>() is Toggle toggle) text.Append(toggle.isOn ? " [toggle on]" : " [toggle off]");
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown list && list.options.Count > 0)
                 text.Append($" [list {list.value}: \"{list.options[list.value].text}\" of {list.options.Count}]");
-            if (go.GetComponent<Image>() is Image image && image.sprite != null) text.Append($" [image {image.sprite.name}]");
+            if (go.GetComponent<Image>() is Image image && image.enabled && image.sprite != null) text.Append($" [image {image.sprite.name}]");
+            if (go.GetComponent<SpriteRenderer>() is SpriteRenderer art && art.enabled && art.sprite != null) text.Append($" [sprite {art.sprite.name}]");
             return text.ToString();
         }
     }
