@@ -105,6 +105,7 @@ namespace UnityEngine
             context.Run();
             Time.time = 0f;
             Time.frameCount = 0;
+            PlayerPrefs.Forget();
             SynchronizationContext.SetSynchronizationContext(context);
         }
 

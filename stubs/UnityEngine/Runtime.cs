@@ -140,6 +140,9 @@ namespace UnityEngine
             Save();
         }
 
+        /// <summary>A new run reads the saved file again.</summary>
+        internal static void Forget() => values = null;
+
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented));
     }
 
