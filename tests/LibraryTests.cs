@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Summon3D.Core;
+using Summon3D.Core.DataModels;
+using Summon3D.Map;
+using ActionType = Summon3D.Core.ActionType;
+using Summon3D.Socket.Handlers;
+using Summon3D.UI;
+using Summon3D.Utils;
+using UnityEngine;
+using Xunit;
+
+namespace Summon3D.Tests
+{
+    /// <summary>Public calls that the running game does not start, called as a caller would.</summary>
+    public class LibraryTests : Play
+    {
+        [Fact]
+        public void FactoryHandlersForwardBattleMessagesClearTheQueueAndLogTheRest()
+        {
+            Spawn<GameSceneManager>();
+            Spawn<BattleManager>();
+            var socket = Spawn<WebSocketManager>();
+            socket.CurrentQueueId = "q1";
+            var factory = new MessageHandlerFactory();
+
+            foreach (string type in new[] { "battle:start", "battle:update", "battle:end" })
+            {
+                factory.GetHandler(type).Handle($"{{\"type\":\"battle_end\",\"data\":{{\"winner\":\"{type}\",\"battleState\":\"ended\"}}}}");
+                Assert.Equal(type, PlayerPrefs.GetString("BattleResult_Winner"));
+            }
+            factory.GetHandler("matchmaking:left").Handle("{}");
+            Assert.Null(socket.CurrentQueueId);
+            Assert.Null(factory.GetHandler("matchmaking_left"));
+
+            var logs = new List<string>();
+            Application.logMessageReceived += (line, trace, kind) => logs.Add(line);
+            string[] logging = { "matchmaking:joined", "matchmaking:found", "match_found", "matchmaking:cancelled", "battle:joined", "battle:left",
+                "bp_state", "bp_state_updated", "action_turn", "bp_selection", "bp_action_error", "bp_completed",
+                "sorting_started", "sorting_completed", "prepare_completed", "connected", "error" };
+            foreach (string type in logging) factory.GetHandler(type).Handle("{}");
+            Assert.Equal(logging.Length, logs.Count);
+        }
+
+        [Fact]
+        public void JsonParserReadsGoodJsonAndFallsBackOnBadJson()
+        {
+            const string message = "{\"type\":\"matchmaking_joined\",\"data\":{\"queueId\":\"q7\",\"status\":\"waiting\",\"estimatedWaitTime\":30}}";
+            var fallback = new MatchmakingJoinResponse { queueId = "none" };
+
+            var parsed = JsonParser.Parse<MatchmakingJoinResponse>(JsonParser.Serialize(new MatchmakingJoinResponse { queueId = "q1", estimatedWaitTime = 5 }));
+            Assert.Equal(("q1", 5), (parsed.queueId, parsed.estimatedWaitTime));
+            Assert.Equal("q7", JsonParser.ParseNested<MatchmakingJoinResponse>(message).queueId);
+            Assert.Equal(30, JsonParser.ParseWithKey<MatchmakingJoinResponse>(message, "data").estimatedWaitTime);
+            Assert.Equal("matchmaking_joined", JsonParser.GetString(message, "type"));
+            Assert.Equal("waiting", JsonParser.GetNestedString(message, "data", "status"));
+
+            Assert.Same(fallback, JsonParser.Parse("not json", fallback));
+            Assert.Same(fallback, JsonParser.ParseNested("[1]", fallback));
+            Assert.Same(fallback, JsonParser.ParseWithKey("{\"data\":", "data", fallback));
+            Assert.Null(JsonParser.GetString(message, "missing"));
+            Assert.Null(JsonParser.GetNestedString(message, "data", "missing"));
+        }
+
+        [Fact]
+        public void SafeAccessorReturnsValuesAndDefaultsInsteadOfThrowing()
+        {
+            string nothing = null;
+            bool ran = false;
+            SafeAccessor.Execute(() => { ran = true; });
+            SafeAccessor.Execute(() => { _ = nothing.Length; });
+
+            Assert.True(ran);
+            Assert.Equal(3, SafeAccessor.GetValue(() => "abc".Length));
+            Assert.Equal(-1, SafeAccessor.GetValue(() => nothing.Length, -1));
+            Assert.Equal(-1, SafeAccessor.Execute<int>(() => throw new InvalidOperationException(), -1));
+            Assert.Equal(3, SafeAccessor.SafeProperty("abc", s => s.Length, -1));
+            Assert.Equal(-1, SafeAccessor.SafeProperty(nothing, s => s.Length, -1));
+            Assert.Empty(SafeAccessor.SafeArray<int>(null));
+            Assert.Empty(SafeAccessor.SafeList<int>(null));
+            Assert.Empty(SafeAccessor.SafeDictionary<string, int>(null));
+            Assert.Equal("", SafeAccessor.SafeString(null));
+        }
+    }
+}
