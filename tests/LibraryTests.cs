@@ -45,6 +45,59 @@ namespace Summon3D.Tests
         }
 
         [Fact]
+        public void StartBattlePlaysTurnsUnderTheDataRulesUntilATeamFalls()
+        {
+            var data = Spawn<BattleDataManager>();
+            var map = Wired<BattleMapController>("positionConfigs",
+                Enumerable.Range(0, 15).Select(i => new PositionConfig { parent = new GameObject("Cell" + i).transform }).ToList());
+            var bars = new GameObject("HealthBars");
+            foreach (string name in new[] { "00", "01", "02", "10", "11", "12", "20", "21", "22", "30", "31", "32", "40", "41", "42" })
+                new GameObject(name).transform.SetParent(bars.transform, false);
+            Wired<BattleUIController>("healthBarsParent", bars.transform);
+            var battle = Spawn<BattleController>();
+
+            bool initialized = false;
+            var started = new List<string>();
+            CharacterBattleData waiting = null;
+            TeamSide? winner = null;
+            battle.OnBattleInitialized += () => initialized = true;
+            battle.OnTurnStart += c => started.Add(c.heroID);
+            battle.OnWaitingAction += c => waiting = c;
+            battle.OnBattleEnd += side => winner = side;
+            CharacterBattleData Next()
+            {
+                Assert.True(Frames(() => waiting != null || winner != null), "no turn came");
+                var c = waiting;
+                waiting = null;
+                return c;
+            }
+
+            battle.StartBattle("b1", new[] { "L1" }, new[] { "R1" });
+            Assert.Equal("L1", Next().heroID);
+            Assert.True(initialized);
+            Assert.Equal(new[] { "L1", "R1" }, new[] { map.GetPositionCharacterId(0), map.GetPositionCharacterId(3) });
+            Assert.True(bars.transform.Find("10").gameObject.activeSelf);
+
+            battle.ExecuteAction(new ActionData { actionType = ActionType.Move, targetX = 0, targetY = 1 });
+            Assert.Equal("R1", Next().heroID);
+            Assert.Equal((0, 1), (data.GetCharacter("L1").positionX, data.GetCharacter("L1").positionY));
+            Assert.Equal(new string[] { null, "L1" }, new[] { map.GetPositionCharacterId(0), map.GetPositionCharacterId(1) });
+
+            battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
+            for (var c = Next(); c != null; c = Next())
+            {
+                if (c.heroID == "L1") battle.ExecuteAction(new ActionData { actionType = ActionType.Attack, targetX = 1, targetY = 0 });
+                else battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
+            }
+
+            Assert.Equal(new[] { "L1", "R1", "L1" }, started.Take(3));
+            Assert.True(data.GetCharacter("R1").ShouldSkipTurn());
+            Assert.Equal(TeamSide.Left, winner);
+            Assert.True(data.GetCharacter("R1").isDead);
+            Assert.Null(map.GetPositionCharacterId(3));
+        }
+
+        [Fact]
         public void JsonParserReadsGoodJsonAndFallsBackOnBadJson()
         {
             const string message = "{\"type\":\"matchmaking_joined\",\"data\":{\"queueId\":\"q7\",\"status\":\"waiting\",\"estimatedWaitTime\":30}}";
@@ -82,6 +135,24 @@ namespace Summon3D.Tests
             Assert.Empty(SafeAccessor.SafeList<int>(null));
             Assert.Empty(SafeAccessor.SafeDictionary<string, int>(null));
             Assert.Equal("", SafeAccessor.SafeString(null));
+        }
+
+        /// <summary>A component whose serialized field is set before it wakes, as the scene file sets it.</summary>
+        private static T Wired<T>(string field, object value) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            var component = go.AddComponent<T>();
+            typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
+            go.SetActive(true);
+            return component;
+        }
+
+        /// <summary>Steps the frame loop, a twentieth of a second a frame, until the condition holds (at most a simulated minute).</summary>
+        private static bool Frames(Func<bool> condition)
+        {
+            for (int i = 0; i < 1200 && !condition(); i++) Engine.Step(0.05f);
+            return condition();
         }
     }
 }

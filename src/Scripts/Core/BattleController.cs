@@ -325,10 +325,10 @@ namespace Summon3D.Core
         {
             ActionResult result = new ActionResult { success = true };
 
-            battleDataManager.UpdateCharacterPosition(currentActiveCharacter.heroID, action.targetX, action.targetY);
+            int fromPosId = currentActiveCharacter.positionX * 3 + currentActiveCharacter.positionY;
+            int toPosId = action.targetX * 3 + action.targetY;
 
-            int fromPosId = currentActiveCharacter.positionY * 5 + currentActiveCharacter.positionX;
-            int toPosId = action.targetY * 5 + action.targetX;
+            battleDataManager.UpdateCharacterPosition(currentActiveCharacter.heroID, action.targetX, action.targetY);
 
             battleMapController.ClearPositionCharacter(fromPosId);
             battleMapController.SetPositionCharacter(toPosId, currentActiveCharacter.heroID, currentActiveCharacter.GetTeamSide() == TeamSide.Left ? Map.TeamType.Left : Map.TeamType.Right);
@@ -342,7 +342,7 @@ namespace Summon3D.Core
         {
             ActionResult result = new ActionResult { success = true };
 
-            int targetPosId = action.targetY * 5 + action.targetX;
+            int targetPosId = action.targetX * 3 + action.targetY;
 
             CharacterBattleData targetChar = battleDataManager.GetAllCharacters().Find(c =>
                 c.positionX == action.targetX && c.positionY == action.targetY);
@@ -416,7 +416,7 @@ namespace Summon3D.Core
         {
             if (currentActiveCharacter == null) return;
 
-            int posId = currentActiveCharacter.positionY * 5 + currentActiveCharacter.positionX;
+            int posId = currentActiveCharacter.positionX * 3 + currentActiveCharacter.positionY;
 
             Debug.Log($"[BattleController] 高亮角色: {currentActiveCharacter.displayName} 位置: {posId}");
         }
@@ -441,7 +441,7 @@ namespace Summon3D.Core
         {
             Debug.Log($"[BattleController] {character.displayName} 死亡");
 
-            int posId = character.positionY * 5 + character.positionX;
+            int posId = character.positionX * 3 + character.positionY;
             battleMapController.ClearPositionCharacter(posId);
             battleUIController.HideHealthBar(posId);
 
