@@ -166,14 +166,16 @@ namespace UnityEngine
         };
 
         public static Resolution[] resolutions => (Resolution[])modes.Clone();
-        public static Resolution currentResolution { get; private set; } = modes[2];
-        public static int width => currentResolution.width;
-        public static int height => currentResolution.height;
+        /// <summary>The display's resolution, as in Unity; width and height follow SetResolution.</summary>
+        public static Resolution currentResolution => modes[2];
+        public static int width { get; private set; } = modes[2].width;
+        public static int height { get; private set; } = modes[2].height;
         public static bool fullScreen { get; set; } = true;
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            currentResolution = new Resolution { width = width, height = height, refreshRate = currentResolution.refreshRate };
+            Screen.width = width;
+            Screen.height = height;
             fullScreen = fullscreen;
         }
 
