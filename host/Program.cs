@@ -30,6 +30,7 @@ namespace Summon3D.Host
             }
             Engine.Quit();
             Engine.RunFor(0.5f);
+            Engine.Reset(); // as Unity destroys every object when the player quits
         }
     }
 }
