@@ -8,9 +8,6 @@ namespace Summon3D.Host
 {
     public static partial class Scenes
     {
-        /// <summary>The heroes of the server stand-in's roster, ids "1".."16" in this order.</summary>
-        private static readonly string[] Heroes = "Knight Archer Mage Assassin Lancer Guardian Ranger Cleric Berserker Sorcerer Ninja Paladin Hunter Duelist Monk Warlock".Split(' ');
-
         private static void Settings()
         {
             // The settings button (placeholder beside the panel) opens the panel, which holds the controls.
