@@ -62,8 +62,8 @@ namespace Summon3D.Host
             Set(actionBar, "actionBarParent", Child(actionBar.transform, "Panel").transform);
 
             // Character panels, each with a 5x3 mini-map; showing the left one hides the action bar.
-            Set(panels, "leftPanel", Panel(panels.transform, "LeftPanel"));
-            Set(panels, "rightPanel", Panel(panels.transform, "RightPanel"));
+            Set(panels, "leftPanel", CharacterPanel(panels.transform, "LeftPanel"));
+            Set(panels, "rightPanel", CharacterPanel(panels.transform, "RightPanel"));
             Set(panels, "actionBarObject", actionBar.gameObject);
 
             // The map: Foot, Character (HitEffect, SlashEffect) and Choose/Button per cell; art named by hero id.
@@ -100,7 +100,7 @@ namespace Summon3D.Host
             Set(damage, "battleMapController", map);
         }
 
-        private static UI.CharacterPanelController Panel(Transform parent, string name)
+        private static UI.CharacterPanelController CharacterPanel(Transform parent, string name)
         {
             var panel = Child(parent, name, typeof(UI.CharacterPanelController)).GetComponent<UI.CharacterPanelController>();
             Transform miniMap = Child(panel.transform, "Map").transform;

@@ -14,27 +14,34 @@ namespace Summon3D.Tests
 {
     public class BattleTests : Play
     {
-        /// <summary>Logs in, queues, bans 5, 6, 7 and picks Assassin (4), Ninja (11), Hunter (13), ordered Hunter, Assassin, Ninja:
-        /// the stand-in gets Cleric (8) at 31, Berserker (9) at 40, Sorcerer (10) at 42. Returns once the map is set.</summary>
+        /// <summary>Registers and logs in a new player through the login and register panels.</summary>
+        private static void LogIn(string name)
+        {
+            Do("click LoginPanel/switchToRegisterButton", $"type RegisterPanel/usernameInput {name}", "type RegisterPanel/passwordInput secret12",
+               "type RegisterPanel/confirmPasswordInput secret12", $"type RegisterPanel/emailInput {name}@example.com", "click RegisterPanel/registerButton");
+            Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
+            Do($"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
+            Until(() => AuthAPI.Instance.IsLoggedIn && WebSocketManager.Instance.IsConnected, "login");
+        }
+
+        /// <summary>From the lobby: bans Lancer, Guardian, Ranger, picks Assassin (4), Ninja (11), Hunter (13) and orders them
+        /// Hunter, Assassin, Ninja; the stand-in gets Cleric (8) at 31, Berserker (9) at 40, Sorcerer (10) at 42. Returns once the map is set.</summary>
         private static void EnterBattle(string name)
         {
             StartGame();
-            Do("click LoginPanel/switchToRegisterButton",
-               $"type RegisterPanel/usernameInput {name}", "type RegisterPanel/passwordInput secret12",
-               "type RegisterPanel/confirmPasswordInput secret12", $"type RegisterPanel/emailInput {name}@example.com",
-               "click RegisterPanel/registerButton");
-            Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
-            Do($"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
-            Until(() => Text("LoginPanel/messageText") == "登录成功" && WebSocketManager.Instance.IsConnected, "login");
-            Engine.RunFor(0.3f);
+            LogIn(name);
             Do("click MatchmakingPanel/joinQueueButton");
-            Until(() => !string.IsNullOrEmpty(BPManager.Instance?.CurrentBattleId), "match");
-            Engine.RunFor(0.3f);
-            string id = BPManager.Instance.CurrentBattleId;
-            foreach (var (action, hero) in new[] { ("ban", "5"), ("ban", "6"), ("ban", "7"), ("pick", "4"), ("pick", "11"), ("pick", "13") })
-                _ = WebSocketManager.Instance.SendBPAction(id, "left", action, hero);
-            Engine.RunFor(0.3f);
-            _ = WebSocketManager.Instance.SubmitCharacterOrder(id, "left", new[] { "13", "4", "11" });
+            Until(() => Text("BPUIManager/bpPanel/currentPhaseText") == "步骤 1: left队 BAN (你的回合)", "ban/pick");
+            Engine.RunFor(0.6f);   // the buttons learn their heroes frames after the first turn shows
+            foreach (var (hero, step) in new[] { ("Lancer", "1: left队 BAN"), ("Guardian", "4: left队 BAN"), ("Ranger", "5: left队 BAN"),
+                         ("Assassin", "7: left队 PICK"), ("Ninja", "10: left队 PICK"), ("Hunter", "11: left队 PICK") })
+            {
+                Until(() => Text("BPUIManager/bpPanel/currentPhaseText") == $"步骤 {step} (你的回合)", step);
+                Do($"click BPUIManager/bpPanel/{hero}", "click BPUIManager/bpPanel/confirmButton");
+            }
+            Until(() => GameObject.Find("SortingUIManager/sortingPanel") != null, "the sorting panel");
+            Do("click SortingUIManager/sortingPanel/characterButton3", "click SortingUIManager/sortingPanel/characterButton1",
+               "click SortingUIManager/sortingPanel/characterButton2", "click SortingUIManager/sortingPanel/confirmButton");
             Until(() => BattleMapController.Instance != null && Hero("31") == "8", "battle_state");
         }
 
@@ -67,7 +74,7 @@ namespace Summon3D.Tests
             EnterBattle("fighter");
             var map = BattleMapController.Instance;
 
-            // Both teams on their cells with full bars, the action bar, and the choice between my two fastest heroes.
+            // Both teams on their cells with full bars; the battle opens with the choice between my two fastest heroes.
             Assert.Equal(new[] { "4", null, "11", null, "13", null, null, null, null, null, "8", null, "9", null, "10" },
                 map.GetAllPositions().Select(p => Hero($"{p.positionId / 3}{p.positionId % 3}")).ToArray());
             Until(() => Bar("31") == 350f && Bar("00") == 350f, "full health bars");
@@ -189,11 +196,7 @@ namespace Summon3D.Tests
         public void TheResultShowsDefeatAndReturnKeepsMeLoggedIn()
         {
             StartGame();
-            Do("click LoginPanel/switchToRegisterButton", "type RegisterPanel/usernameInput loser", "type RegisterPanel/passwordInput secret12",
-               "type RegisterPanel/confirmPasswordInput secret12", "type RegisterPanel/emailInput loser@example.com", "click RegisterPanel/registerButton");
-            Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
-            Do("type LoginPanel/usernameInput loser", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
-            Until(() => WebSocketManager.Instance.IsConnected, "login");
+            LogIn("loser");
             PlayerPrefs.SetString("BattleResult_Winner", "right");      // as BattleManager saves it on battle_end
             PlayerPrefs.SetString("BattleResult_BattleId", "battle_9");
             GameSceneManager.Instance.LoadResultScene();
