@@ -17,8 +17,9 @@ namespace Summon3D.Host
         {
             Add<Core.BattleManager>();
             Add<Core.BattleDataManager>();
-            var ui = Add<UI.BattleUIManager>();
             var bars = Add<UI.BattleUIController>();
+            // BattleUIManager sits on the battle screen, not on a root: it goes with the scene (BattleManager fetches the next one).
+            var ui = Child(bars.transform, "BattleUIManager", typeof(UI.BattleUIManager)).GetComponent<UI.BattleUIManager>();
             var actionBar = Add<UI.ActionBarController>();
             var panels = Add<UI.CharacterPanelPositionController>();
             var map = Add<Map.BattleMapController>();
@@ -26,7 +27,7 @@ namespace Summon3D.Host
             var damage = Add<UI.DamageTextController>();
             Add<UI.SkillIconManager>();
 
-            // The screen: BattleUIManager's texts and panels live on it, not on the manager kept across scenes.
+            // The screen holds BattleUIManager's texts and panels.
             Set(ui, "healthBarController", bars);
             Set(ui, "actionBarController", actionBar);
             Set(ui, "characterPanelPositionController", panels);
