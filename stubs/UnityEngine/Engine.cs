@@ -109,8 +109,6 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        internal static float RealtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-
         internal static void LoadScene(string sceneName) => pendingScene = sceneName;
 
         private static void LoadPendingScene()
@@ -314,12 +312,6 @@ namespace UnityEngine
 
         internal static void Invoke(MonoBehaviour owner, string method, float delay) => invokes.Add((owner, method, Time.time + delay));
 
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invokes.Any(i => i.owner == (object)owner && i.method == method);
-
         /// <summary>Instantiate: copies the object tree with its components and their serialized fields,
         /// pointing references inside the tree at the copies.</summary>
         internal static Object Clone(Object original, Transform parent)
@@ -338,7 +330,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { active = false, tag = source.tag };
+            var copy = new GameObject(source.name) { active = false };
             map[source] = copy;
             map[source.transform] = copy.transform;
             copy.transform.CopyFrom(source.transform);
@@ -436,8 +428,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -472,8 +462,6 @@ namespace UnityEngine
         private volatile bool finished;
 
         public bool isDone => finished;
-
-        public float progress => finished ? 1f : 0f;
 
         internal void Finish() => finished = true;
     }

@@ -73,23 +73,7 @@ namespace UnityEngine
             return null;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Engine.Clone(original, parent);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
-        {
-            T copy = (T)Engine.Clone(original, parent);
-            GameObject go = copy as GameObject ?? (copy as Component).gameObject;
-            go.transform.position = position;
-            go.transform.rotation = rotation;
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
     }
 
     public sealed class GameObject : Object
@@ -97,8 +81,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
         internal bool dontDestroyOnLoad;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -112,13 +94,9 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => active;
 
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public string tag { get; set; } = "Untagged";
 
         public void SetActive(bool value)
         {
@@ -148,12 +126,6 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
 
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
@@ -187,8 +159,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         /// <summary>An active object by name, or by a path from its root ("Root/Child/Grandchild").</summary>
         public static GameObject Find(string name)
         {
@@ -206,13 +176,9 @@ namespace UnityEngine
 
         public Transform transform => gameObject?.transform;
 
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
@@ -221,8 +187,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
     }
 
     public class Behaviour : Component
@@ -258,15 +222,7 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, routine);
 
-        public void StopAllCoroutines() => Engine.StopCoroutines(this, null);
-
         public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName, time);
-
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
     }
 
     public class Transform : Component, IEnumerable
@@ -275,7 +231,6 @@ namespace UnityEngine
         private Transform parentTransform;
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Vector3 position
@@ -284,29 +239,13 @@ namespace UnityEngine
             set => localPosition = parentTransform == null ? value : value - parentTransform.position;
         }
 
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
-
-        public Vector3 eulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-
-        public Vector3 localEulerAngles { get => eulerAngles; set => eulerAngles = value; }
-
-        public Vector3 up => Vector3.up;
-        public Vector3 right => Vector3.right;
-        public Vector3 forward => Vector3.forward;
-
         public Transform parent
         {
             get => parentTransform;
             set => SetParent(value, true);
         }
 
-        public Transform root => parentTransform == null ? this : parentTransform.root;
-
         public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -334,34 +273,11 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.parentTransform)
-            {
-                if (t == other) return true;
-            }
-            return false;
-        }
-
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentTransform == null) return;
-            parentTransform.children.Remove(this);
-            parentTransform.children.Insert(Math.Clamp(index, 0, parentTransform.children.Count), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal virtual void CopyFrom(Transform other)
         {
             localPosition = other.localPosition;
-            localRotation = other.localRotation;
             localScale = other.localScale;
         }
     }
@@ -375,22 +291,11 @@ namespace UnityEngine
         }
 
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
 
         internal override void CopyFrom(Transform other)
         {
             base.CopyFrom(other);
-            if (other is RectTransform r)
-            {
-                sizeDelta = r.sizeDelta;
-                anchorMin = r.anchorMin;
-                anchorMax = r.anchorMax;
-                pivot = r.pivot;
-            }
+            if (other is RectTransform r) sizeDelta = r.sizeDelta;
         }
     }
 }

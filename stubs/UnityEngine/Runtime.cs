@@ -16,9 +16,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute(float height = 8f) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute(int minLines = 3, int maxLines = 3) { } }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
@@ -29,11 +26,8 @@ namespace UnityEngine
         private static readonly object gate = new object();
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
 
         private static void Write(LogType type, object message, string stackTrace = null)
@@ -68,8 +62,6 @@ namespace UnityEngine
 
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 
-        public static bool isPlaying => true;
-
         public static void Quit() => Engine.QuitRequested = true;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
@@ -86,7 +78,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => Engine.RealtimeSinceStartup;
     }
 
     /// <summary>Kept in PlayerPrefs.json under Application.persistentDataPath, written at each change.</summary>
@@ -123,21 +114,13 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue, JTokenType.String);
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue, JTokenType.Integer);
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue, JTokenType.Float);
         public static void SetString(string key, string value) => Set(key, new JValue(value ?? ""));
         public static void SetInt(string key, int value) => Set(key, new JValue(value));
-        public static void SetFloat(string key, float value) => Set(key, new JValue((double)value));
         public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void DeleteKey(string key)
         {
             if (Values.Remove(key)) Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            Save();
         }
 
         /// <summary>A new run reads the saved file again.</summary>
@@ -150,22 +133,17 @@ namespace UnityEngine
     {
         public int width;
         public int height;
-        public int refreshRate;
-
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
-
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     /// <summary>The display: a fixed list of resolutions; the chosen one and the full-screen flag are held here.</summary>
     public static class Screen
     {
         private static readonly Resolution[] modes =
         {
-            new Resolution { width = 1280, height = 720, refreshRate = 60 },
-            new Resolution { width = 1600, height = 900, refreshRate = 60 },
-            new Resolution { width = 1920, height = 1080, refreshRate = 60 },
-            new Resolution { width = 2560, height = 1440, refreshRate = 60 },
+            new Resolution { width = 1280, height = 720 },
+            new Resolution { width = 1600, height = 900 },
+            new Resolution { width = 1920, height = 1080 },
+            new Resolution { width = 2560, height = 1440 },
         };
 
         public static Resolution[] resolutions => (Resolution[])modes.Clone();
@@ -181,9 +159,6 @@ namespace UnityEngine
             Screen.height = height;
             fullScreen = fullscreen;
         }
-
-        public static void SetResolution(int width, int height, FullScreenMode mode) =>
-            SetResolution(width, height, mode != FullScreenMode.Windowed);
     }
 
     /// <summary>Unity's JsonUtility rules: public and [SerializeField] fields of [Serializable] types only,
@@ -226,8 +201,6 @@ namespace UnityEngine
             using (JsonReader reader = token.CreateReader()) serializer.Populate(reader, result);
             return result;
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => JsonConvert.PopulateObject(json, objectToOverwrite);
 
         internal static bool IsSerializedField(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField)));

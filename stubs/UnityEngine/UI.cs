@@ -97,13 +97,11 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
     }
 
     public class Image : Graphic
     {
         public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Text : Graphic
@@ -142,8 +140,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(value);
             }
         }
-
-        public void SetIsOnWithoutNotify(bool value) => on = value;
     }
 }
 
@@ -152,13 +148,10 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { Center = 514 }
-
     public class TMP_Text : Graphic
     {
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Center;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -201,7 +194,6 @@ namespace TMPro
 
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public TMP_Text captionText { get; set; }
 
         public int value
         {
@@ -224,9 +216,7 @@ namespace TMPro
 
         public void AddOptions(List<string> texts) => options.AddRange(texts.Select(t => new OptionData(t)));
 
-        public void RefreshShownValue()
-        {
-            if (captionText != null && selected < options.Count) captionText.text = options[selected].text;
-        }
+        /// <summary>Nothing to redraw here: the chosen option is read from value.</summary>
+        public void RefreshShownValue() { }
     }
 }
