@@ -14,31 +14,14 @@ namespace Summon3D.Tests
 {
     public class BattleTests : Play
     {
-        /// <summary>Registers and logs in a new player through the login and register panels.</summary>
-        private static void LogIn(string name)
-        {
-            Do("click LoginPanel/switchToRegisterButton", $"type RegisterPanel/usernameInput {name}", "type RegisterPanel/passwordInput secret12",
-               "type RegisterPanel/confirmPasswordInput secret12", $"type RegisterPanel/emailInput {name}@example.com", "click RegisterPanel/registerButton");
-            Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
-            Do($"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
-            Until(() => AuthAPI.Instance.IsLoggedIn && WebSocketManager.Instance.IsConnected, "login");
-        }
-
         /// <summary>From the lobby: bans Lancer, Guardian, Ranger, picks Assassin (4), Ninja (11), Hunter (13) and orders them
         /// Hunter, Assassin, Ninja; the stand-in gets Cleric (8) at 31, Berserker (9) at 40, Sorcerer (10) at 42. Returns once the map is set.</summary>
         private static void EnterBattle(string name)
         {
             StartGame();
-            LogIn(name);
-            Do("click MatchmakingPanel/joinQueueButton");
-            Until(() => Text("BPUIManager/bpPanel/currentPhaseText") == "步骤 1: left队 BAN (你的回合)", "ban/pick");
-            Engine.RunFor(0.6f);   // the buttons learn their heroes frames after the first turn shows
-            foreach (var (hero, step) in new[] { ("Lancer", "1: left队 BAN"), ("Guardian", "4: left队 BAN"), ("Ranger", "5: left队 BAN"),
-                         ("Assassin", "7: left队 PICK"), ("Ninja", "10: left队 PICK"), ("Hunter", "11: left队 PICK") })
-            {
-                Until(() => Text("BPUIManager/bpPanel/currentPhaseText") == $"步骤 {step} (你的回合)", step);
-                Do($"click BPUIManager/bpPanel/{hero}", "click BPUIManager/bpPanel/confirmButton");
-            }
+            Match(name);
+            TakeTurns(new[] { ("Lancer", "步骤 1: left队 BAN"), ("Guardian", "步骤 4: left队 BAN"), ("Ranger", "步骤 5: left队 BAN"),
+                ("Assassin", "步骤 7: left队 PICK"), ("Ninja", "步骤 10: left队 PICK"), ("Hunter", "步骤 11: left队 PICK") });
             Until(() => GameObject.Find("SortingUIManager/sortingPanel") != null, "the sorting panel");
             Do("click SortingUIManager/sortingPanel/characterButton3", "click SortingUIManager/sortingPanel/characterButton1",
                "click SortingUIManager/sortingPanel/characterButton2", "click SortingUIManager/sortingPanel/confirmButton");

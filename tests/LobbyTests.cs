@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Summon3D.API;
 using Summon3D.Battle;
@@ -13,8 +12,6 @@ namespace Summon3D.Tests
     /// <summary>Matchmaking, ban/pick and sorting from the lobby, against the server stand-in (the opponent bans and picks the first available hero).</summary>
     public class LobbyTests : Play
     {
-        private const string Phase = "BPUIManager/bpPanel/currentPhaseText";
-
         // My steps of the twelve (ban order and pick order: left, right, right, left, left, right); the stand-in takes the others.
         private static readonly (string hero, string phase)[] MyTurns =
         {
@@ -46,7 +43,7 @@ namespace Summon3D.Tests
         {
             StartGame();
             Match();
-            TakeTurns(0, 1);
+            TakeTurns(MyTurns[..1]);
             Until(() => Text(Phase) == MyTurns[1].phase + " (你的回合)", "the opponent's two bans");
             Assert.Equal("Knight", Portrait("BPUIManager/bpPanel/leftBanSlot1"));
             Assert.Equal("Archer", Portrait("BPUIManager/bpPanel/rightBanSlot1"));
@@ -55,7 +52,7 @@ namespace Summon3D.Tests
             Assert.False(GameObject.Find("BPUIManager/bpPanel/Mage").GetComponent<Button>().interactable);
             Assert.True(GameObject.Find("BPUIManager/bpPanel/Monk").GetComponent<Button>().interactable);
 
-            TakeTurns(1, MyTurns.Length);
+            TakeTurns(MyTurns[1..]);
             Until(() => GameObject.Find("SortingUIManager/sortingPanel") != null, "the sorting panel");
             Assert.Null(GameObject.Find("BPUIManager/bpPanel"));
             Assert.Equal(new[] { "Ranger", "Sorcerer", "Ninja" }, Enumerable.Range(1, 3).Select(i => Portrait("SortingUIManager/sortingPanel/characterButton" + i)));
@@ -69,7 +66,7 @@ namespace Summon3D.Tests
             Application.LogCallback sent = (text, stack, type) => ready |= text.Contains("\"type\":\"ready_for_battle\"");
             Application.logMessageReceived += sent;
             Match();
-            TakeTurns(0, MyTurns.Length);
+            TakeTurns(MyTurns);
             Until(() => GameObject.Find("SortingUIManager/sortingPanel") != null, "the sorting panel");
 
             const string panel = "SortingUIManager/sortingPanel/";
@@ -122,36 +119,6 @@ namespace Summon3D.Tests
             Until(() => refusal != null, "bp_action_error");
             Assert.Equal("Character not available: none", refusal);
             Assert.Equal(1, BPManager.Instance.CurrentStep);
-        }
-
-        /// <summary>Registers and logs in a new player through the login and register panels.</summary>
-        private static void LogIn()
-        {
-            string name = "p" + Guid.NewGuid().ToString("N")[..10];
-            Do("click LoginPanel/switchToRegisterButton", $"type RegisterPanel/usernameInput {name}", "type RegisterPanel/passwordInput secret12",
-               "type RegisterPanel/confirmPasswordInput secret12", $"type RegisterPanel/emailInput {name}@example.com", "click RegisterPanel/registerButton");
-            Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
-            Do($"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
-            Until(() => AuthAPI.Instance.IsLoggedIn && WebSocketManager.Instance.IsConnected, "login");
-        }
-
-        /// <summary>Logs in, joins the queue and waits for the first ban step.</summary>
-        private static void Match()
-        {
-            LogIn();
-            Do("click MatchmakingPanel/joinQueueButton");
-            Until(() => Text(Phase) == MyTurns[0].phase + " (你的回合)", "ban/pick");
-            Engine.RunFor(0.6f);   // a player's pause: the buttons learn their heroes frames after the first turn shows (WaitForBPState), and join_battle is sent again at 0.5 s
-        }
-
-        /// <summary>Takes my turns from..to-1 of MyTurns: waits for the turn, clicks the hero, then confirm.</summary>
-        private static void TakeTurns(int from, int to)
-        {
-            foreach (var (hero, phase) in MyTurns[from..to])
-            {
-                Until(() => Text(Phase) == phase + " (你的回合)", phase);
-                Do($"click BPUIManager/bpPanel/{hero}", "click BPUIManager/bpPanel/confirmButton");
-            }
         }
 
         private static string Portrait(string path) => GameObject.Find(path)?.GetComponent<Image>()?.sprite?.name;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Summon3D.Core;
@@ -155,23 +153,13 @@ namespace Summon3D.Tests
         private static void Restart()
         {
             Engine.Reset();
-            Scenes.Start();
-            Engine.RunFor(0.2f);
+            StartGame();
         }
 
         private static TMP_Dropdown Dropdown() => GameObject.Find($"{Panel}/resolutionDropdown").GetComponent<TMP_Dropdown>();
 
         private static void MoveServerTo(int port) =>
             typeof(ServerConfig).GetField("port", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ServerConfig.Instance, port);
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static string ReadShared(string path)
         {
