@@ -44,6 +44,10 @@ namespace Summon3D.Tests
 
         private static bool Shown(string path) => GameObject.Find(path) != null;
 
+        /// <summary>The action bar, top down: each hero with the action value it has still to go.</summary>
+        private static string ActionBar() => string.Join(", ",
+            GameObject.Find("ActionBarController/Panel").GetComponentsInChildren<UI.ActionBarItem>().Select(i => i.heroID + " " + i.actionValueText.text));
+
         /// <summary>Clicks a map cell twice, then waits for my next turn, the next choice of hero or the result.</summary>
         private static void Twice(string cell)
         {
@@ -68,7 +72,6 @@ namespace Summon3D.Tests
             Assert.False(Shown("TurnStatusPanelController/selectActionCharacterPanel"));
             Assert.True(Shown("TurnStatusPanelController/playerTurnPanel"));
             Assert.Equal("4", BattleManager.Instance.GetCurrentActiveCharacter().heroID);
-            Assert.Equal(6, GameObject.Find("ActionBarController/Panel").transform.childCount);
             Engine.RunFor(0.4f);
             Assert.Equal(PositionLevel.Upper, map.GetPosition(0).currentLevel);
             Assert.Equal(PositionLevel.Middle, map.GetPosition(6).currentLevel);     // (2,0): two cells ahead
@@ -77,6 +80,7 @@ namespace Summon3D.Tests
             Twice("20");                                           // Assassin moves
             Assert.Equal("4", Hero("20"));
             Assert.Null(Hero("00"));
+            Until(() => ActionBar() == "11 0.0, 13 14.0, 9 14.0, 8 23.1, 10 34.2, 4 76.9", "the server's turn order after the Assassin's turn");
             Twice("22");                                           // Ninja moves
             Twice("11");                                           // Hunter skips; Cleric and Sorcerer kill the Ninja
             Assert.Null(Hero("22"));
@@ -86,9 +90,10 @@ namespace Summon3D.Tests
             var damage = map.transform.Find("31/Character").GetComponentInChildren<TextMeshPro>();
             Assert.Equal("34", damage.text);
             Until(() => System.Math.Abs(Bar("31") - 350f * 51 / 85) < 0.01f, "the Cleric's bar lowered");
-            foreach (string cell in new[] { "31", "31", "10", "30", "40", "40", "40", "11", "12", "42" }) Twice(cell);
+            foreach (string cell in new[] { "31", "31", "10", "30", "40", "40", "40", "20", "30", "42" }) Twice(cell);
             Assert.Null(Hero("31"));
-            Assert.Null(Hero("30"));                               // the Berserker killed my Assassin
+            Assert.Null(Hero("40"));
+            Assert.Equal("13", Hero("30"));                        // the Hunter stands where the Berserker killed my Assassin, after its attack
             Twice("42");                                           // the Sorcerer falls: the stand-in has no hero left
 
             Until(() => SceneManager.GetActiveScene().name == "ResultScene" && Text("BattleResultController/resultTitleText") == "Victory", "the result");

@@ -72,21 +72,22 @@ namespace Summon3D.Tests
                 return c;
             }
 
+            string Cells() => string.Join(",", Enumerable.Range(0, 15).Select(map.GetPositionCharacterId));
             battle.StartBattle("b1", new[] { "L1" }, new[] { "R1" });
             Assert.Equal("L1", Next().heroID);
             Assert.True(initialized);
-            Assert.Equal(new[] { "L1", "R1" }, new[] { map.GetPositionCharacterId(0), map.GetPositionCharacterId(3) });
-            Assert.True(bars.transform.Find("10").gameObject.activeSelf);
+            Assert.Equal("L1,,,,,,,,,R1,,,,,", Cells());                // each hero on one cell: the right team from column 3
+            Assert.True(bars.transform.Find("30").gameObject.activeSelf);
 
             battle.ExecuteAction(new ActionData { actionType = ActionType.Move, targetX = 0, targetY = 1 });
             Assert.Equal("R1", Next().heroID);
             Assert.Equal((0, 1), (data.GetCharacter("L1").positionX, data.GetCharacter("L1").positionY));
-            Assert.Equal(new string[] { null, "L1" }, new[] { map.GetPositionCharacterId(0), map.GetPositionCharacterId(1) });
+            Assert.Equal(",L1,,,,,,,,R1,,,,,", Cells());
 
             battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
             for (var c = Next(); c != null; c = Next())
             {
-                if (c.heroID == "L1") battle.ExecuteAction(new ActionData { actionType = ActionType.Attack, targetX = 1, targetY = 0 });
+                if (c.heroID == "L1") battle.ExecuteAction(new ActionData { actionType = ActionType.Attack, targetX = 3, targetY = 0 });
                 else battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
             }
 
@@ -94,7 +95,7 @@ namespace Summon3D.Tests
             Assert.True(data.GetCharacter("R1").ShouldSkipTurn());
             Assert.Equal(TeamSide.Left, winner);
             Assert.True(data.GetCharacter("R1").isDead);
-            Assert.Null(map.GetPositionCharacterId(3));
+            Assert.Equal(",L1,,,,,,,,,,,,,", Cells());                 // no dead hero left on the map
         }
 
         [Fact]

@@ -62,6 +62,7 @@ public class Hero
     public string Team;
     public int X, Y, Hp;
     public double Next;
+    public int Turns;
     public bool Dead;
     public List<(int dx, int dy)> Move, Attack;
     public string Id => Def.Id;
@@ -425,6 +426,7 @@ public static class Game
 
     static void SendChoice(User u, Battle b)
     {
+        SendActionBar(u, b);
         u.Send("select_action_character", new { battleId = b.Id, candidates = b.Choice.Select(h => h.Candidate()) });
         u.Send("waiting_for_selection", new { battleId = b.Id, message = "Choose which hero acts", selectingTeam = Battle.Me });
     }
@@ -435,11 +437,29 @@ public static class Game
         b.Current = h;
         b.Global = h.Next;
         b.TurnCount++;
+        h.Turns++;
         SendTurnStart(u, b, h);
     }
 
-    static void SendTurnStart(User u, Battle b, Hero h) =>
+    static void SendTurnStart(User u, Battle b, Hero h)
+    {
         u.Send("turn_start", new { battleId = b.Id, character = h.Json(), turnCount = b.TurnCount, needsPlayerSelection = false, globalActionValue = b.Global });
+        SendActionBar(u, b);
+    }
+
+    /// <summary>The living heroes in the order they act (the left team first on ties); sent after turn_start, which redraws the bar from the client's own data.</summary>
+    static void SendActionBar(User u, Battle b) => u.Send("action_bar_updated", new
+    {
+        battleId = b.Id,
+        globalActionValue = b.Global,
+        priority = Battle.Me,
+        currentTurn = b.TurnCount,
+        characters = b.Heroes.Where(h => !h.Dead).OrderBy(h => h.Next).ThenBy(h => h.Team == Battle.Me ? 0 : 1).Select(h => new
+        {
+            heroID = h.Id, displayName = h.Def.Name, team = h.Team, speed = h.Def.Speed,
+            actionValue = h.Delay, nextActionValue = h.Next, turns = h.Turns, position = new { x = h.X, y = h.Y },
+        }),
+    });
 
     static bool CheckEnd(User u, Battle b)
     {

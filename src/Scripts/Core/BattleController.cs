@@ -170,8 +170,8 @@ namespace Summon3D.Core
 
             int leftTeamIndex = 0;
             int rightTeamIndex = 0;
-            int[] leftTeamPositions = { 0, 1, 2, 5, 6, 7, 10, 11, 12 };
-            int[] rightTeamPositions = { 3, 4, 8, 9, 13, 14 };
+            int[] leftTeamPositions = { 0, 1, 2, 3, 4, 5, 6, 7, 8 };
+            int[] rightTeamPositions = { 9, 10, 11, 12, 13, 14 };
 
             foreach (var character in allCharacters)
             {

@@ -959,7 +959,7 @@ namespace Summon3D.UI
             if (battleMapController == null) return;
             
             var character = Core.BattleDataManager.Instance?.GetCharacter(heroID);
-            if (character != null)
+            if (character != null && battleMapController.GetPositionCharacterId(GetPositionId(character.positionX, character.positionY)) == heroID)
             {
                 int positionId = GetPositionId(character.positionX, character.positionY);
                 battleMapController.ClearPositionCharacter(positionId);
