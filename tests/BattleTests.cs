@@ -60,6 +60,8 @@ namespace Summon3D.Tests
         {
             EnterBattle("fighter");
             var map = BattleMapController.Instance;
+            var sent = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (line, _, _) => { if (line.StartsWith("[WebSocket] 发送消息: ")) sent.Add(line); };
 
             // Both teams on their cells with full bars; the battle opens with the choice between my two fastest heroes.
             Assert.Equal(new[] { "4", null, "11", null, "13", null, null, null, null, null, "8", null, "9", null, "10" },
@@ -85,6 +87,8 @@ namespace Summon3D.Tests
             Twice("11");                                           // Hunter skips; Cleric and Sorcerer kill the Ninja
             Assert.Null(Hero("22"));
             Assert.Equal(-1, Bar("22"));
+            Engine.RunFor(1.1f);                                   // the enemies' attacks have played: the server hears of each
+            Assert.Contains(sent, line => line.Contains("{\"type\":\"enemy_action_completed\",\"data\":{\"battleId\":\"battle_") && line.Contains("\"characterId\":\"8\",\"team\":\"left\""));
 
             Twice("31");                                           // Assassin attacks the Cleric: 44 - 10
             var damage = map.transform.Find("31/Character").GetComponentInChildren<TextMeshPro>();
@@ -161,6 +165,18 @@ namespace Summon3D.Tests
             Assert.Equal(new[] { PositionLevel.Upper, PositionLevel.Middle, PositionLevel.Middle, PositionLevel.Middle, PositionLevel.Lower },
                 new[] { Level(4, 2), Level(3, 2), Level(4, 1), Level(2, 2), Level(2, 1) });   // its cell, moves, reach; not the foe
             Assert.True(Shown("TurnStatusPanelController/enemyTurnPanel"));
+
+            // my own cell clicked once (ready to skip), then the choice is cancelled: my next turn starts afresh
+            handler.HandleMessage($"{{\"type\":\"turn_start\",\"data\":{{\"battleId\":\"b1\",\"character\":{me},\"turnCount\":3}}}}");
+            Do("click BattleMapController/11/Choose/Button");
+            Assert.True(map.IsCancelMode());
+            UI.BattleUIManager.Instance.CancelActionSelection();
+            handler.HandleMessage($"{{\"type\":\"turn_start\",\"data\":{{\"battleId\":\"b1\",\"character\":{me},\"turnCount\":4}}}}");
+            Do("click BattleMapController/11/Choose/Button");
+            Assert.True(map.IsActionSelecting());
+
+            map.InitializeBattle(new[] { null, "1" }, new[] { "3" });      // an empty seat in a team list
+            Assert.Equal(new[] { null, "1", "3" }, new[] { 0, 1, 9 }.Select(map.GetPositionCharacterId));
         }
 
         [Fact]
@@ -169,6 +185,8 @@ namespace Summon3D.Tests
             var handler = FedBattle();
             Assert.True(handler.HandleMessage("{\"type\":\"action_error\",\"data\":{\"battleId\":\"b1\",\"error\":\"Cell (1,0) is taken\"}}"));
             Assert.Equal("行动失败: Cell (1,0) is taken", Text("BattleUIController/battleInfoText"));
+            handler.HandleMessage("{\"type\":\"action_error\",\"data\":\"{\\\"battleId\\\":\\\"b1\\\",\\\"error\\\":\\\"Not your turn\\\"}\"}");
+            Assert.Equal("行动失败: Not your turn", Text("BattleUIController/battleInfoText"));    // data sent as a JSON string
 
             handler.HandleMessage("{\"type\":\"select_action_character\",\"data\":{\"battleId\":\"b1\",\"candidates\":[" +
                 "{\"heroID\":\"3\",\"team\":\"left\",\"position\":{\"x\":1,\"y\":1}},{\"heroID\":\"5\",\"team\":\"left\",\"position\":{\"x\":0,\"y\":0}}]}}");
@@ -178,6 +196,68 @@ namespace Summon3D.Tests
             Assert.True(Shown("TurnStatusPanelController/selectActionCharacterPanel"));
             handler.HandleMessage("{\"type\":\"action_character_selected\",\"data\":{\"battleId\":\"b1\",\"characterId\":\"3\",\"success\":true}}");
             Assert.False(Shown("TurnStatusPanelController/selectActionCharacterPanel"));
+        }
+
+        [Fact]
+        public void AnAttackIsShownOnceAndTheEndIsJudgedForMyTeam()
+        {
+            var handler = FedBattle();
+            Spawn<BPManager>().StartBPPhase("b1", "right");                // I play the right team
+            string near = "{\"offsetX\":-1,\"offsetY\":0}";
+            handler.HandleMessage($"{{\"type\":\"battle_state\",\"data\":{{\"battleId\":\"b1\",\"state\":{{\"battleState\":\"in_progress\",\"teams\":{{\"left\":[{HeroJson("1", "left", 2, 1, near)}],\"right\":[{HeroJson("3", "right", 3, 1, near)}]}}}}}}}}");
+            Engine.RunFor(0.1f);
+            int completed = 0;
+            UI.BattleUIManager.Instance.OnAttackAnimationComplete += _ => completed++;
+
+            handler.HandleMessage("{\"type\":\"attack_info\",\"data\":{\"attackId\":\"a1\",\"battleId\":\"b1\",\"sourceId\":\"3\",\"targetId\":\"1\",\"damage\":30,\"targetRemainingHealth\":50,\"targetMaxHealth\":80}}");
+            var target = BattleMapController.Instance.transform.Find("21/Character");
+            Engine.RunFor(0.5f);
+            Assert.Empty(target.GetComponentsInChildren<TextMeshPro>());      // the damage shows once the hit has played
+            Until(() => completed > 0, "the attack played");
+            Assert.Single(target.GetComponentsInChildren<TextMeshPro>());
+            Engine.RunFor(0.2f);
+            Assert.Equal(1, completed);
+
+            handler.HandleMessage("{\"type\":\"battle_end\",\"data\":{\"battleId\":\"b1\",\"winner\":\"right\",\"battleState\":\"ended\"}}");
+            Assert.Equal("胜利!", Text("BattleUIController/battleResultPanel/resultTitleText"));
+        }
+
+        [Fact]
+        public void AnotherHerosLateDetailsAreNotShownForTheHeroIClicked()
+        {
+            var handler = FedBattle();
+            string near = "{\"offsetX\":1,\"offsetY\":0}";
+            string first = HeroJson("1", "left", 1, 1, near), second = HeroJson("3", "right", 3, 1, near);
+            handler.HandleMessage($"{{\"type\":\"battle_state\",\"data\":{{\"battleId\":\"b1\",\"state\":{{\"battleState\":\"in_progress\",\"teams\":{{\"left\":[{first}],\"right\":[{second}]}}}}}}}}");
+            Engine.RunFor(0.1f);
+            string Markers(string id, int x) => $"{{\"type\":\"character_markers\",\"data\":{{\"battleId\":\"b1\",\"characterId\":\"{id}\",\"characterPosition\":{{\"x\":{x},\"y\":1}},\"mapWidth\":5,\"mapHeight\":3,\"team\":\"left\",\"markers\":{{\"square\":[],\"triangle\":[],\"cross\":[],\"star\":[]}}}}}}";
+            string Name() => Text("CharacterPanelPositionController/LeftPanel/characterNameText") + Text("CharacterPanelPositionController/RightPanel/characterNameText");
+
+            Do("click BattleMapController/11/Choose/Button", "click BattleMapController/31/Choose/Button");    // the second click comes before any answer
+            handler.HandleMessage($"{{\"type\":\"character_details\",\"data\":{{\"battleId\":\"b1\",\"character\":{second}}}}}");
+            handler.HandleMessage($"{{\"type\":\"character_details\",\"data\":{{\"battleId\":\"b1\",\"character\":{first}}}}}");
+            handler.HandleMessage(Markers("1", 1));
+            Engine.RunFor(0.1f);
+            Assert.Equal("", Name());
+            handler.HandleMessage(Markers("3", 3));
+            Until(() => Name() == "H3", "the second hero's panel");
+        }
+
+        [Fact]
+        public void TheActionBarKeepsItsSortedOrderWhenAHeroIsBroughtToTheFront()
+        {
+            FedBattle();
+            var bar = UI.ActionBarController.Instance;
+            System.Collections.Generic.List<UI.ActionBarItemData> Heroes(params float[] values) =>
+                values.Select((v, i) => new UI.ActionBarItemData { heroID = "h" + i, actionValue = v, currentSpeed = 100, team = TeamSide.Left }).ToList();
+            string Order() => string.Join(",", GameObject.Find("ActionBarController/Panel").GetComponentsInChildren<UI.ActionBarItem>()
+                .OrderByDescending(i => ((RectTransform)i.transform).anchoredPosition.y).Select(i => i.heroID));
+
+            bar.ShowActionBar(Heroes(10, 20, 30));
+            bar.UpdateActionBar(Heroes(20, 30, 10));
+            Assert.Equal("h2,h0,h1", Order());
+            bar.BringCharacterToFront("h1");
+            Assert.Equal("h1,h2,h0", Order());
         }
 
         [Fact]

@@ -57,11 +57,9 @@ namespace Summon3D.Tests
             var battle = Spawn<BattleController>();
 
             bool initialized = false;
-            var started = new List<string>();
             CharacterBattleData waiting = null;
             TeamSide? winner = null;
             battle.OnBattleInitialized += () => initialized = true;
-            battle.OnTurnStart += c => started.Add(c.heroID);
             battle.OnWaitingAction += c => waiting = c;
             battle.OnBattleEnd += side => winner = side;
             CharacterBattleData Next()
@@ -73,28 +71,35 @@ namespace Summon3D.Tests
             }
 
             string Cells() => string.Join(",", Enumerable.Range(0, 15).Select(map.GetPositionCharacterId));
-            battle.StartBattle("b1", new[] { "L1" }, new[] { "R1" });
+            battle.StartBattle("b1", new[] { "L1" }, new[] { "R1", "R2" });
             Assert.Equal("L1", Next().heroID);
             Assert.True(initialized);
-            Assert.Equal("L1,,,,,,,,,R1,,,,,", Cells());                // each hero on one cell: the right team from column 3
+            Assert.Equal("L1,,,,,,,,,R1,R2,,,,", Cells());              // each hero on one cell: the right team from column 3
             Assert.True(bars.transform.Find("30").gameObject.activeSelf);
+            foreach (var hero in data.GetAllCharacters()) hero.currentSpeed = 100;      // each acts once a round (10000 / speed, a round is 100)
 
             battle.ExecuteAction(new ActionData { actionType = ActionType.Move, targetX = 0, targetY = 1 });
             Assert.Equal("R1", Next().heroID);
             Assert.Equal((0, 1), (data.GetCharacter("L1").positionX, data.GetCharacter("L1").positionY));
-            Assert.Equal(",L1,,,,,,,,R1,,,,,", Cells());
+            Assert.Equal(",L1,,,,,,,,R1,R2,,,,", Cells());
 
+            // L1 attacks (3,0); R1 and R2 skip until R1 falls, then R2 steps onto (3,0)
+            var acted = new List<string> { "L1", "R1" };
             battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
             for (var c = Next(); c != null; c = Next())
             {
-                if (c.heroID == "L1") battle.ExecuteAction(new ActionData { actionType = ActionType.Attack, targetX = 3, targetY = 0 });
+                acted.Add(c.heroID);
+                bool r2Waits = data.GetCharacter("R1").isDead && data.GetCharacter("R2").positionY == 1;
+                if (c.heroID == "L1" && !r2Waits) battle.ExecuteAction(new ActionData { actionType = ActionType.Attack, targetX = 3, targetY = 0 });
+                else if (c.heroID == "R2" && r2Waits) battle.ExecuteAction(new ActionData { actionType = ActionType.Move, targetX = 3, targetY = 0 });
                 else battle.ExecuteAction(new ActionData { actionType = ActionType.Skip, skipCount = 1 });
             }
 
-            Assert.Equal(new[] { "L1", "R1", "L1" }, started.Take(3));
-            Assert.True(data.GetCharacter("R1").ShouldSkipTurn());
+            // a skip costs the hero its next turn, once: after R1's and R2's skips L1 acts three times, then R1 again
+            Assert.Equal(new[] { "L1", "R1", "R2", "L1", "L1", "L1", "R1" }, acted.Take(7));
+            Assert.True(data.GetCurrentRound() > acted.Count / 3);                       // rounds advance with the turns
             Assert.Equal(TeamSide.Left, winner);
-            Assert.True(data.GetCharacter("R1").isDead);
+            Assert.True(data.GetCharacter("R2").isDead);                                // the attacks on (3,0) went to the living R2
             Assert.Equal(",L1,,,,,,,,,,,,,", Cells());                 // no dead hero left on the map
         }
 

@@ -86,9 +86,11 @@ namespace UnityEngine
         }
 
         public MainModule main { get; set; } = new MainModule { duration = 1f, startLifetime = new MinMaxCurve { constant = 0.5f } };
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        // A one-shot system, as Unity plays it: it stops by itself after its duration and its particles' lifetime.
+        private float stopsAt = float.NegativeInfinity;
+        public bool isPlaying => Time.time < stopsAt;
+        public void Play() => stopsAt = Time.time + main.duration + main.startLifetime.constant;
+        public void Stop() => stopsAt = float.NegativeInfinity;
     }
 }
 

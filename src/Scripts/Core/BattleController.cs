@@ -217,7 +217,11 @@ namespace Summon3D.Core
         {
             yield return StartCoroutine(TurnStart());
 
-            yield return StartCoroutine(WaitForAction());
+            // 没有可行动的角色或跳过回合时不等待行动
+            if (currentPhase == BattlePhase.TurnStart)
+            {
+                yield return StartCoroutine(WaitForAction());
+            }
 
             yield return StartCoroutine(TurnEnd());
         }
@@ -231,6 +235,7 @@ namespace Summon3D.Core
             if (currentActiveCharacter == null)
             {
                 Debug.LogError("[BattleController] 没有可行动的角色");
+                currentPhase = BattlePhase.TurnEnd;
                 yield break;
             }
 
@@ -240,6 +245,8 @@ namespace Summon3D.Core
             {
                 Debug.Log($"[BattleController] {currentActiveCharacter.displayName} 跳过回合");
                 battleDataManager.SkipTurn(currentActiveCharacter.heroID, 1);
+                currentActiveCharacter.effects.ForEach(e => { if (e.effectName == "跳过回合") e.ReduceDuration(); });
+                currentPhase = BattlePhase.TurnEnd;
                 yield break;
             }
 
@@ -256,7 +263,7 @@ namespace Summon3D.Core
 
             OnWaitingAction?.Invoke(currentActiveCharacter);
 
-            yield return new WaitUntil(() => currentPhase != BattlePhase.WaitingAction);
+            yield return new WaitUntil(() => currentPhase == BattlePhase.TurnEnd);
         }
 
         private IEnumerator TurnEnd()
@@ -345,7 +352,7 @@ namespace Summon3D.Core
             int targetPosId = action.targetX * 3 + action.targetY;
 
             CharacterBattleData targetChar = battleDataManager.GetAllCharacters().Find(c =>
-                c.positionX == action.targetX && c.positionY == action.targetY);
+                c.positionX == action.targetX && c.positionY == action.targetY && c.isAlive);
 
             if (targetChar != null && targetChar.GetTeamSide() != currentActiveCharacter.GetTeamSide())
             {

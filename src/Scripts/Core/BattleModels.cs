@@ -69,7 +69,7 @@ namespace Summon3D.Core
         {
             foreach (var effect in effects)
             {
-                if (effect.effectName == "跳过回合" && effect.duration > 0)
+                if (effect.effectName == "跳过回合" && effect.IsActive())
                 {
                     return true;
                 }

@@ -361,7 +361,7 @@ namespace Summon3D.UI
         {
             if (turnInfoText != null && character != null)
             {
-                string teamText = character.GetTeamSide() == TeamSide.Left ? "我方" : "敌方";
+                string teamText = character.team == (Battle.BPManager.Instance?.MyTeam ?? "left") ? "我方" : "敌方";
                 turnInfoText.text = $"{teamText}回合: {character.displayName}";
             }
         }
@@ -1118,7 +1118,6 @@ namespace Summon3D.UI
 
             UpdateHealthBar(targetPositionId, attackInfo.targetRemainingHealth, attackInfo.targetMaxHealth, 0, true);
             Debug.Log($"[BattleUIManager] 显示伤害: {attackInfo.damage} 在位置 {targetPositionId}");
-            OnAttackAnimationComplete?.Invoke(attackInfo.attackId);
         }
 
         private void ShowDodgeText(int positionId)
@@ -1139,8 +1138,6 @@ namespace Summon3D.UI
             Debug.Log($"[BattleUIManager] 显示攻击信息: {attackInfo.sourceName} -> {attackInfo.targetName}, 伤害: {attackInfo.damage}");
 
             OnAttackInfoDisplay?.Invoke(attackInfo);
-
-            ShowDamageTextFromAttackInfo(attackInfo);
 
             PlayAttackAnimationWithEffects(attackInfo, () =>
             {
@@ -1292,7 +1289,7 @@ namespace Summon3D.UI
                 battleResultPanel.SetActive(true);
             }
 
-            bool isPlayerWin = (winner == TeamSide.Left);
+            bool isPlayerWin = winner == ((Battle.BPManager.Instance?.MyTeam ?? "left") == "left" ? TeamSide.Left : TeamSide.Right);
             
             if (resultTitleText != null)
             {

@@ -317,6 +317,7 @@ namespace Summon3D.UI
             }
     
             // 请求服务器获取完整详情
+            pendingCharacterId = heroID;
             RequestCharacterDetailsFromServer(heroID, positionX);
         }
 
@@ -387,6 +388,9 @@ namespace Summon3D.UI
                 Debug.LogWarning($"[CharacterPanelPositionController] 收到的角色详情为空: {heroID}");
                 return;
             }
+
+            // 只接受当前请求的角色
+            if (heroID != pendingCharacterId) return;
             
             // 保存角色详情，然后请求角色标记
             pendingCharacterData = characterData;
@@ -400,6 +404,9 @@ namespace Summon3D.UI
         {
             Debug.Log($"[CharacterPanelPositionController] 收到角色标记: {heroID}, 位置={positionX}");
             
+            // 只接受当前请求的角色
+            if (heroID != pendingCharacterId) return;
+
             if (markerData == null)
             {
                 Debug.LogWarning($"[CharacterPanelPositionController] 收到的角色标记为空: {heroID}");

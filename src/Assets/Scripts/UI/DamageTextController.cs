@@ -322,7 +322,7 @@ namespace Summon3D.UI
             while (elapsed < scaleDownDuration)
             {
                 elapsed += Time.deltaTime;
-                float t = elapsed / scaleDownDuration;
+                float t = Mathf.Clamp01(elapsed / scaleDownDuration);
                 float scale = Mathf.Lerp(maxScale, endScale, EaseOutQuad(t));
                 objTransform.localScale = Vector3.one * scale;
                 yield return null;

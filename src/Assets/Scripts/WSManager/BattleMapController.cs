@@ -227,7 +227,7 @@ namespace Summon3D.Map
                 position.SetTeam(team);
                 position.isOccupied = !string.IsNullOrEmpty(characterId);
 
-                if (characterSpriteDict.TryGetValue(characterId, out Sprite sprite))
+                if (characterId != null && characterSpriteDict.TryGetValue(characterId, out Sprite sprite))
                 {
                     position.SetCharacterSprite(sprite);
                 }
@@ -871,6 +871,7 @@ namespace Summon3D.Map
             actionCurrentPosition = -1;
             onActionSelectedCallback = null;
             isActionSelecting = false;
+            isCancelMode = false;
 
             Debug.Log("[BattleMapController] 取消行动选择");
         }

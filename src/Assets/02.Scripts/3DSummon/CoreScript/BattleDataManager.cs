@@ -436,8 +436,8 @@ namespace Summon3D.Core
         {
             if (character.currentSpeed > 0)
             {
-                // 1/速度
-                float actionDelay = 1f / character.currentSpeed;
+                // 10000/速度（一轮为100行动值）
+                float actionDelay = 10000f / character.currentSpeed;
                 character.nextActionGlobalValue = globalActionValue + actionDelay;
             }
             else

@@ -522,6 +522,7 @@ public class CharacterPanelController : MonoBehaviour
         if (skillNameText != null) skillNameText.text = "";
         if (skillTypeText != null) skillTypeText.text = "";
         if (skillDescriptionText != null) skillDescriptionText.text = "";
+        HideSkillButton();
 
         if (effectsText != null) effectsText.text = "";
     }

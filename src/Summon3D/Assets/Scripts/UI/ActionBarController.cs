@@ -180,8 +180,8 @@ namespace Summon3D.UI
                 Debug.LogWarning("[ActionBarController] 找不到Bar/Image子对象，Bar颜色将无法设置");
             }
 
-            // 添加到列表
-            actionBarItems.Add(item);
+            // 按排序位置添加到列表
+            actionBarItems.Insert(index, item);
             
             // 添加到字典（根据heroID快速查找）
             actionBarItemDict[data.heroID] = item;
@@ -213,6 +213,8 @@ namespace Summon3D.UI
                     
                     // 更新位置（重要！排序后位置会改变）
                     UpdateItemPosition(item, i);
+                    actionBarItems.Remove(item);
+                    actionBarItems.Insert(i, item);
                 }
                 else
                 {

@@ -305,6 +305,37 @@ namespace Summon3D.Core
             public string characterId;
         }
 
+        [System.Serializable]
+        private class EnemyActionCompletedRequest
+        {
+            public string type;
+            public EnemyActionCompletedData data;
+        }
+
+        [System.Serializable]
+        private class EnemyActionCompletedData
+        {
+            public string battleId;
+            public string characterId;
+            public string team;
+        }
+
+        [System.Serializable]
+        private class AttackAnimationCompleteRequest
+        {
+            public string type;
+            public AttackAnimationCompleteData data;
+        }
+
+        [System.Serializable]
+        private class AttackAnimationCompleteData
+        {
+            public string battleId;
+            public string attackId;
+            public string sourceId;
+            public string targetId;
+        }
+
         protected override void Awake()
         {
             base.Awake();
@@ -446,8 +477,9 @@ namespace Summon3D.Core
             }
             else if (message[startIndex] == '"')
             {
-                int endQuote = message.IndexOf('"', startIndex + 1);
-                if (endQuote < 0)
+                int endQuote = startIndex + 1;
+                while (endQuote < message.Length && message[endQuote] != '"') endQuote += message[endQuote] == '\\' ? 2 : 1;
+                if (endQuote >= message.Length)
                 {
                     return "{}";
                 }
@@ -957,6 +989,7 @@ namespace Summon3D.Core
                 int compareSpeed = a.currentSpeed.CompareTo(b.currentSpeed);
                 if (compareSpeed != 0) return compareSpeed;
 
+                if (a.team == b.team) return 0;
                 if (a.priority == TeamSide.Left)
                     return a.team == TeamSide.Left ? -1 : 1;
                 else
@@ -1340,22 +1373,23 @@ namespace Summon3D.Core
                 return;
             }
 
-            string jsonStr = JsonUtility.ToJson(new
+            var request = new EnemyActionCompletedRequest
             {
                 type = "enemy_action_completed",
-                data = new
+                data = new EnemyActionCompletedData
                 {
                     battleId = battleId,
                     characterId = characterId,
                     team = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left"
                 }
-            });
+            };
+            string jsonStr = JsonUtility.ToJson(request);
 
             Debug.Log($"[BattleManager] SendEnemyActionCompleted - 发送消息: {jsonStr}");
 
             try
             {
-                await WebSocketManager.Instance.Send(jsonStr);
+                await WebSocketManager.Instance.Send(request);
                 Debug.Log("[BattleManager] SendEnemyActionCompleted - 消息发送成功");
             }
             catch (Exception e)
@@ -1519,6 +1553,7 @@ namespace Summon3D.Core
                 int compareSpeed = a.currentSpeed.CompareTo(b.currentSpeed);
                 if (compareSpeed != 0) return compareSpeed;
 
+                if (a.team == b.team) return 0;
                 if (a.priority == TeamSide.Left)
                     return a.team == TeamSide.Left ? -1 : 1;
                 else
@@ -1927,6 +1962,7 @@ namespace Summon3D.Core
 
             battleUIManager.ShowAttackInfo(attackInfo);
 
+            battleUIManager.OnAttackAnimationComplete -= OnAttackAnimationFinished;
             battleUIManager.OnAttackAnimationComplete += OnAttackAnimationFinished;
         }
 
@@ -1947,10 +1983,10 @@ namespace Summon3D.Core
                 return;
             }
 
-            var message = new
+            var message = new AttackAnimationCompleteRequest
             {
                 type = "attack_animation_complete",
-                data = new
+                data = new AttackAnimationCompleteData
                 {
                     battleId = battleDataManager.GetBattleId(),
                     attackId = attackId,
