@@ -52,6 +52,8 @@ namespace Summon3D.Tests
             StartGame();
             Do("click LoginPanel/switchToRegisterButton");
             Assert.NotNull(GameObject.Find("RegisterPanel/registerButton"));
+            Engine.RunFor(0.1f);
+            Assert.Null(GameObject.Find("LoginPanel"));                  // the login panel stays hidden
 
             Register(name, "secret12", "secret12", name + "@example.com");
             Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
@@ -74,7 +76,7 @@ namespace Summon3D.Tests
             Register(name, "secret12", "secret12", name + "@example.com");
             Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
 
-            Do("click LoginPanel/loginButton");
+            Do("click RegisterPanel/switchToLoginButton", "click LoginPanel/loginButton");
             Assert.Equal("请输入用户名", Text("LoginPanel/messageText"));
             Do("type LoginPanel/usernameInput " + name, "click LoginPanel/loginButton");
             Assert.Equal("请输入密码", Text("LoginPanel/messageText"));
@@ -88,6 +90,10 @@ namespace Summon3D.Tests
             Assert.Equal(name, PlayerPrefs.GetString("Username"));
             Assert.Equal(AuthAPI.Instance.UserId, PlayerPrefs.GetString("UserId"));
             Assert.Equal(AuthAPI.Instance.Token, PlayerPrefs.GetString("AuthToken"));
+
+            _ = WebSocketManager.Instance.Disconnect();                 // closed on purpose: no reconnect
+            Engine.RunFor(3f);
+            Assert.False(WebSocketManager.Instance.IsConnected);
         }
 
         [Fact]

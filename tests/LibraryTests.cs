@@ -113,6 +113,7 @@ namespace Summon3D.Tests
             Assert.Equal(("q1", 5), (parsed.queueId, parsed.estimatedWaitTime));
             Assert.Equal("q7", JsonParser.ParseNested<MatchmakingJoinResponse>(message).queueId);
             Assert.Equal(30, JsonParser.ParseWithKey<MatchmakingJoinResponse>(message, "data").estimatedWaitTime);
+            Assert.Equal("q9", JsonParser.ParseWithKey<MatchmakingJoinResponse>("{\"queue\":{\"queueId\":\"q9\"},\"data\":{\"queueId\":\"q7\"}}", "queue").queueId);
             Assert.Equal("matchmaking_joined", JsonParser.GetString(message, "type"));
             Assert.Equal("waiting", JsonParser.GetNestedString(message, "data", "status"));
 

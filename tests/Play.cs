@@ -64,7 +64,7 @@ namespace Summon3D.Tests
             Do("click LoginPanel/switchToRegisterButton", $"type RegisterPanel/usernameInput {name}", "type RegisterPanel/passwordInput secret12",
                "type RegisterPanel/confirmPasswordInput secret12", $"type RegisterPanel/emailInput {name}@example.com", "click RegisterPanel/registerButton");
             Until(() => Text("RegisterPanel/messageText") == "注册成功", "registration");
-            Do($"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
+            Do("click RegisterPanel/switchToLoginButton", $"type LoginPanel/usernameInput {name}", "type LoginPanel/passwordInput secret12", "click LoginPanel/loginButton");
             Until(() => AuthAPI.Instance.IsLoggedIn && WebSocketManager.Instance.IsConnected, "login");
         }
 

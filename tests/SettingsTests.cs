@@ -44,9 +44,9 @@ namespace Summon3D.Tests
             Object.FindObjectOfType<HealthCheck>().StopHealthCheck(); // no poll may go to the cloud address
             string local = ServerConfig.Instance.GetHttpBaseUrl();
             Do("click SettingsPanelController/settingsButton", $"toggle {Panel}/cloudServerToggle on");
-            Assert.StartsWith("http://203.0.113.10:", ServerConfig.Instance.GetHttpBaseUrl());
-            Assert.StartsWith("ws://203.0.113.10:", ServerConfig.Instance.GetWebSocketUrl());
-            Assert.StartsWith("http://203.0.113.10:", ServerConfig.Instance.GetHealthCheckUrl());
+            Assert.StartsWith("https://203.0.113.10:", ServerConfig.Instance.GetHttpBaseUrl());      // the cloud only over TLS
+            Assert.StartsWith("wss://203.0.113.10:", ServerConfig.Instance.GetWebSocketUrl());
+            Assert.StartsWith("https://203.0.113.10:", ServerConfig.Instance.GetHealthCheckUrl());
 
             Do($"select {Panel}/resolutionDropdown 1", $"toggle {Panel}/fullscreenToggle off", $"toggle {Panel}/cloudServerToggle off");
             Assert.Equal("http://127.0.0.1:" + Scenes.ServerPort + "/api/v1", local);

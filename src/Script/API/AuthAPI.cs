@@ -41,7 +41,7 @@ namespace Summon3D.API
 
     public class AuthAPI : Core.Singleton<AuthAPI>
     {
-        [SerializeField] private string baseURL = "http://203.0.113.10:3000/api/v1";
+        [SerializeField] private string baseURL = "https://203.0.113.10:3000/api/v1";
         [SerializeField] private bool enableAutoLogin = false;
 
         private string token;
@@ -226,15 +226,17 @@ namespace Summon3D.API
 
         private void HandleSuccessResponse<T>(string responseText, Action<APIResponse<T>> callback)
         {
+            APIResponse<T> response;
             try
             {
-                var response = JsonUtility.FromJson<APIResponse<T>>(responseText);
-                callback.Invoke(response);
+                response = JsonUtility.FromJson<APIResponse<T>>(responseText);
             }
             catch (Exception e)
             {
                 callback.Invoke(new APIResponse<T> { success = false, error = new APIError { message = "解析响应失败: " + e.Message } });
+                return;
             }
+            callback.Invoke(response);
         }
 
         private void HandleErrorResponse<T>(UnityWebRequest request, Action<APIResponse<T>> callback)

@@ -70,7 +70,7 @@ namespace Summon3D.Battle
             isInBPPhase = true;
             currentStep = 0;
 
-            bool hasBPState = bpState != null && bpState.allCharacters != null && bpState.allCharacters.Length > 0;
+            bool hasBPState = bpStateReceived && bpState != null && bpState.allCharacters != null && bpState.allCharacters.Length > 0;
             
             if (!hasBPState)
             {
@@ -322,6 +322,7 @@ namespace Summon3D.Battle
         public void HandleBPCompleted(BPCompletedData data)
         {
             isInBPPhase = false;
+            bpStateReceived = false;   // 下一场匹配重新接收BP状态
             bpState.bannedCharacters = data.bannedCharacters ?? new string[0];
             
             if (data.pickedCharacters != null)

@@ -134,8 +134,8 @@ namespace Summon3D.UI
         {
             if (Summon3D.Core.Singleton<BPManager>.Instance != null)
             {
-                string[] availableChars = Summon3D.Core.Singleton<BPManager>.Instance.GetAvailableCharacters();
-                allCharacters = new List<string>(availableChars);
+                string[] allChars = Summon3D.Core.Singleton<BPManager>.Instance.GetAllCharacters();
+                allCharacters = new List<string>(allChars);
                 ShowStatus("BP阶段进行中", Color.white);
                 Debug.Log($"[BPUIManager] UI刷新 - 可用角色数: {allCharacters.Count}");
             }

@@ -23,11 +23,14 @@ namespace Summon3D.Core
 
         private string Host => (useCloudServer ? cloudHost : localHost) + ":" + port;
 
-        public string GetHttpBaseUrl() => "http://" + Host + "/api/v1";
+        // 云端服务器走加密连接（https/wss），本机服务器不出本机
+        private string Secure => useCloudServer ? "s" : "";
 
-        public string GetWebSocketUrl() => "ws://" + Host + "/ws";
+        public string GetHttpBaseUrl() => "http" + Secure + "://" + Host + "/api/v1";
 
-        public string GetHealthCheckUrl() => "http://" + Host + "/health";
+        public string GetWebSocketUrl() => "ws" + Secure + "://" + Host + "/ws";
+
+        public string GetHealthCheckUrl() => "http" + Secure + "://" + Host + "/health";
 
         public void SetUseCloudServer(bool useCloud)
         {

@@ -13,7 +13,7 @@ namespace Summon3D.Network
     public class HealthCheck : MonoBehaviour
     {
         [Header("健康检查配置")]
-        [SerializeField] private string healthCheckUrl = "http://203.0.113.10:3000/health";
+        [SerializeField] private string healthCheckUrl = "https://203.0.113.10:3000/health";
         [SerializeField] private float checkInterval = 30f; // 每30秒检查一次
         [SerializeField] private float timeout = 5f;
         [SerializeField] private bool useServerConfig = true; // 使用ServerConfig的配置

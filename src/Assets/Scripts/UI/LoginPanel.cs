@@ -31,11 +31,6 @@ namespace Summon3D.UI
         private void OnDisable()
         {
             Debug.Log("[LoginPanel] 登录面板已隐藏");
-            // 尝试保持对象激活
-            if (gameObject != null)
-            {
-                Invoke("Reactivate", 0.01f);
-            }
         }
 
         private void Reactivate()

@@ -278,7 +278,7 @@ namespace Summon3D.UI
         public void AutoFitToDisplay()
         {
             Resolution native = Screen.currentResolution;
-            Screen.SetResolution(native.width, native.height, Screen.fullScreen);
+            Screen.SetResolution(native.width, native.height, PlayerPrefs.GetInt("Fullscreen", Screen.fullScreen ? 1 : 0) == 1);
             
             // 更新下拉框选中项
             if (resolutionDropdown != null)

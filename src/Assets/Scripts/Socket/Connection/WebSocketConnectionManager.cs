@@ -23,7 +23,7 @@ namespace Summon3D.Socket
         
         private const float DEFAULT_RECONNECT_DELAY = 1f;
         private const int MAX_RECONNECT_ATTEMPTS = 5;
-        private const string DEFAULT_SERVER_URL = "ws://203.0.113.10:3000/ws";
+        private const string DEFAULT_SERVER_URL = "wss://203.0.113.10:3000/ws";
 
         private float _reconnectDelay = DEFAULT_RECONNECT_DELAY;
         private int _reconnectAttempts;
@@ -123,8 +123,8 @@ namespace Summon3D.Socket
 
             OnWebSocketDisconnected?.Invoke();
 
-            // 自动重连
-            if (_reconnectAttempts < MAX_RECONNECT_ATTEMPTS)
+            // 连接意外断开时自动重连（正常关闭时不重连）
+            if (code != WebSocketCloseCode.Normal && _reconnectAttempts < MAX_RECONNECT_ATTEMPTS)
             {
                 var coroutine = UnityEngine.Object.FindObjectOfType<MonoBehaviour>();
                 if (coroutine != null)
@@ -160,10 +160,11 @@ namespace Summon3D.Socket
 
             yield return new WaitForSeconds(_reconnectDelay);
 
-            if (!_isConnected && _reconnectAttempts < MAX_RECONNECT_ATTEMPTS)
+            if (!_isConnected && _reconnectAttempts <= MAX_RECONNECT_ATTEMPTS)
             {
                 Debug.Log($"🔄 正在重连...");
-                Connect(_currentServerUrl, _currentToken);
+                Connect(_currentServerUrl, _currentToken).ContinueWith(t => OnError(t.Exception.GetBaseException().Message),
+                    System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else if (_reconnectAttempts >= MAX_RECONNECT_ATTEMPTS)
             {

@@ -10,7 +10,7 @@ namespace Summon3D.API
     // 匹配系统API
     public class MatchmakingAPI : Singleton<MatchmakingAPI>
     {
-        [SerializeField] private string baseURL = "http://203.0.113.10:3000/api/v1";
+        [SerializeField] private string baseURL = "https://203.0.113.10:3000/api/v1";
 
         // 获取动态BaseURL
         private string GetBaseUrl()

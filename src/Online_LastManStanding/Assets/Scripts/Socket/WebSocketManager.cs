@@ -25,7 +25,7 @@ namespace Summon3D
 
         [Header("Server Config")]
         [Tooltip("WebSocket 服务器 URL (如果 ServerConfig 不存在则使用此值)")]
-        public string serverUrl = "ws://203.0.113.10:3000/ws";
+        public string serverUrl = "wss://203.0.113.10:3000/ws";
         
         // 管理器引用
         private Summon3D.Socket.WebSocketConnectionManager _connectionManager;
@@ -234,6 +234,7 @@ namespace Summon3D
             catch (Exception e)
             {
                 Debug.LogError($"[WebSocket] 序列化消息异常: {e.Message}");
+                throw;
             }
         }
 

@@ -74,6 +74,27 @@ namespace Summon3D.Utils
                 }
                 
                 var wrapper = Activator.CreateInstance(wrapperType);
+                // 取出key对应的值（到与之配对的括号为止），放到包装类的data字段下
+                var match = System.Text.RegularExpressions.Regex.Match(json, $"\"{key}\"\\s*:\\s*");
+                if (match.Success)
+                {
+                    int start = match.Index + match.Length, end = start, depth = 0;
+                    bool quoted = false;
+                    do
+                    {
+                        char c = json[end++];
+                        if (quoted) { if (c == '\\') end++; else if (c == '"') quoted = false; }
+                        else if (c == '"') quoted = true;
+                        else if (c == '{' || c == '[') depth++;
+                        else if (c == '}' || c == ']') depth--;
+                    }
+                    while (depth > 0 && end < json.Length);
+                    json = "{\"data\":" + json.Substring(start, end - start) + "}";
+                }
+                else
+                {
+                    json = "{}";
+                }
                 var parsed = JsonUtility.FromJson(json, wrapperType);
                 return (T)wrapperType.GetField("data").GetValue(parsed);
             }
