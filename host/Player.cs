@@ -26,7 +26,8 @@ namespace Summon3D.Host
                 case "quit":
                     return false;
                 case "wait":
-                    Engine.RunFor(float.Parse(path, CultureInfo.InvariantCulture));
+                    if (float.TryParse(path, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) Engine.RunFor(seconds);
+                    else Console.WriteLine($"(cannot wait {path})");
                     return true;
                 case "look":
                     Console.Write(Look());
@@ -50,8 +51,8 @@ namespace Summon3D.Host
                 case "toggle" when target.GetComponent<Toggle>() is Toggle toggle:
                     toggle.isOn = arg == "on";
                     break;
-                case "select" when target.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown:
-                    dropdown.value = int.Parse(arg, CultureInfo.InvariantCulture);
+                case "select" when target.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown && int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out int index):
+                    dropdown.value = index;
                     break;
                 default:
                     Console.WriteLine($"(cannot {verb} {path})");
