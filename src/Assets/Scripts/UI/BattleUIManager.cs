@@ -1147,43 +1147,6 @@ namespace Summon3D.UI
         }
 
         /// <summary>
-        /// 从 AttackInfoData 显示伤害跳字
-        /// 通过 DamageTextController 显示带飘动动画的伤害数字
-        /// </summary>
-        private void ShowDamageTextFromAttackInfo(AttackInfoData attackInfo)
-        {
-            if (attackInfo == null) return;
-
-            var targetChar = Core.BattleDataManager.Instance?.GetCharacter(attackInfo.targetId);
-            if (targetChar == null) return;
-
-            int targetPositionId = GetPositionId(targetChar.positionX, targetChar.positionY);
-
-            if (DamageTextController.Instance != null)
-            {
-                if (attackInfo.isDodged)
-                {
-                    DamageTextController.Instance.ShowDodgeText(targetPositionId);
-                }
-                else
-                {
-                    DamageTextController.Instance.ShowDamageText(
-                        targetPositionId, 
-                        attackInfo.damage, 
-                        attackInfo.damageType, 
-                        attackInfo.isCritical);
-                }
-                Debug.Log($"[BattleUIManager] 伤害跳字显示: {attackInfo.damage} ({attackInfo.damageType}) 在位置 {targetPositionId}");
-            }
-            else
-            {
-                Debug.LogWarning("[BattleUIManager] DamageTextController.Instance 为 null，无法显示伤害跳字");
-            }
-
-            UpdateHealthBar(targetPositionId, attackInfo.targetRemainingHealth, attackInfo.targetMaxHealth, 0, true);
-        }
-
-        /// <summary>
         /// 批量更新所有角色的血条
         /// </summary>
         public void InitializeHealthBars(List<CharacterBattleData> characters)

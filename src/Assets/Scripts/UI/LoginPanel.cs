@@ -33,15 +33,6 @@ namespace Summon3D.UI
             Debug.Log("[LoginPanel] 登录面板已隐藏");
         }
 
-        private void Reactivate()
-        {
-            if (gameObject != null && !gameObject.activeSelf)
-            {
-                Debug.Log("[LoginPanel] 阻止禁用，保持对象激活状态");
-                gameObject.SetActive(true);
-            }
-        }
-
         private void Start()
         {
             Debug.Log("[LoginPanel] 登录面板初始化完成");

@@ -132,6 +132,10 @@ namespace Summon3D.Socket
                     coroutine.StartCoroutine(AttemptReconnect());
                 }
             }
+            else if (code != WebSocketCloseCode.Normal)
+            {
+                Debug.LogError("❌ 重连失败，已达到最大尝试次数");
+            }
         }
 
         private void OnError(string error)
@@ -160,15 +164,11 @@ namespace Summon3D.Socket
 
             yield return new WaitForSeconds(_reconnectDelay);
 
-            if (!_isConnected && _reconnectAttempts <= MAX_RECONNECT_ATTEMPTS)
+            if (!_isConnected)
             {
                 Debug.Log($"🔄 正在重连...");
                 Connect(_currentServerUrl, _currentToken).ContinueWith(t => OnError(t.Exception.GetBaseException().Message),
                     System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
-            }
-            else if (_reconnectAttempts >= MAX_RECONNECT_ATTEMPTS)
-            {
-                Debug.LogError("❌ 重连失败，已达到最大尝试次数");
             }
         }
 
