@@ -339,19 +339,19 @@ namespace Summon3D.Core
         protected override void Awake()
         {
             base.Awake();
-            battleDataManager = Singleton<BattleDataManager>.Instance;
-            battleUIManager = Singleton<BattleUIManager>.Instance;
+            battleDataManager = BattleDataManager.Instance;
+            battleUIManager = BattleUIManager.Instance;
         }
 
         private void Start()
         {
             if (battleUIManager == null)
             {
-                battleUIManager = Singleton<BattleUIManager>.Instance;
+                battleUIManager = BattleUIManager.Instance;
             }
             if (battleDataManager == null)
             {
-                battleDataManager = Singleton<BattleDataManager>.Instance;
+                battleDataManager = BattleDataManager.Instance;
             }
         }
 
@@ -359,7 +359,7 @@ namespace Summon3D.Core
         {
             if (battleUIManager == null)
             {
-                battleUIManager = Singleton<BattleUIManager>.Instance;
+                battleUIManager = BattleUIManager.Instance;
             }
             return battleUIManager != null;
         }
@@ -368,7 +368,7 @@ namespace Summon3D.Core
         {
             if (battleDataManager == null)
             {
-                battleDataManager = Singleton<BattleDataManager>.Instance;
+                battleDataManager = BattleDataManager.Instance;
             }
             return battleDataManager != null;
         }
@@ -603,10 +603,10 @@ namespace Summon3D.Core
             }
 
             // 判断是我方回合还是敌方回合
-            string myTeam = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left";
+            string myTeam = Battle.BPManager.Instance?.MyTeam ?? "left";
             bool isMyTurn = (currentActiveCharacter.team ?? "left") == myTeam;
-            TeamSide myTeamSide = currentActiveCharacter.GetTeamSide();
-            Debug.Log($"[BattleManager] HandleTurnStart - 回合开始: {currentActiveCharacter.displayName} ({currentActiveCharacter.heroID}), 队伍: {myTeamSide} (原始值: {currentActiveCharacter.team})");
+            TeamSide activeTeamSide = currentActiveCharacter.GetTeamSide();
+            Debug.Log($"[BattleManager] HandleTurnStart - 回合开始: {currentActiveCharacter.displayName} ({currentActiveCharacter.heroID}), 队伍: {activeTeamSide} (原始值: {currentActiveCharacter.team})");
             Debug.Log($"[BattleManager] HandleTurnStart - 本地队伍: {myTeam}, 是否我方回合: {isMyTurn}");
             Debug.Log($"[BattleManager] HandleTurnStart - 角色位置: ({currentActiveCharacter.position?.x}, {currentActiveCharacter.position?.y})");
             Debug.Log($"[BattleManager] HandleTurnStart - moveRange: {(currentActiveCharacter.moveRange == null ? "null" : currentActiveCharacter.moveRange.Count + " 个")}, attackRange: {(currentActiveCharacter.attackRange == null ? "null" : currentActiveCharacter.attackRange.Count + " 个")}");
@@ -1092,7 +1092,7 @@ namespace Summon3D.Core
             CharacterBattleData character = battleDataManager.GetCharacter(characterId);
             if (character != null)
             {
-                string myTeam = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left";
+                string myTeam = Battle.BPManager.Instance?.MyTeam ?? "left";
                 if (character.team != myTeam)
                 {
                     Debug.Log($"[BattleManager] HandleActionExecuted - 敌方行动，清除行动范围显示");
@@ -1311,7 +1311,7 @@ namespace Summon3D.Core
             CharacterBattleData character = battleDataManager.GetCharacter(characterId);
             if (character != null)
             {
-                string myTeam = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left";
+                string myTeam = Battle.BPManager.Instance?.MyTeam ?? "left";
                 if (character.team != myTeam)
                 {
                     Debug.Log($"[BattleManager] SendActionCompletedAfterAnimation - 发送敌方行动执行完毕消息");
@@ -1380,7 +1380,7 @@ namespace Summon3D.Core
                 {
                     battleId = battleId,
                     characterId = characterId,
-                    team = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left"
+                    team = Battle.BPManager.Instance?.MyTeam ?? "left"
                 }
             };
             string jsonStr = JsonUtility.ToJson(request);
@@ -1646,7 +1646,7 @@ namespace Summon3D.Core
             WaitingForSelectionData waitingData = JsonUtility.FromJson<WaitingForSelectionData>(data);
             Debug.Log($"[BattleManager] HandleWaitingForSelection - 收到等待选择消息: {waitingData.message}, selectingTeam: {waitingData.selectingTeam}");
 
-            string myTeam = Singleton<Battle.BPManager>.Instance?.MyTeam ?? "left";
+            string myTeam = Battle.BPManager.Instance?.MyTeam ?? "left";
 
             if (waitingData.selectingTeam != myTeam)
             {

@@ -30,7 +30,7 @@ namespace Summon3D.UI
             }
             
             // 检查是否已登录
-            if (Singleton<API.AuthAPI>.Instance != null && Singleton<API.AuthAPI>.Instance.IsLoggedIn)
+            if (API.AuthAPI.Instance != null && API.AuthAPI.Instance.IsLoggedIn)
             {
                 ShowMainMenu();
             }

@@ -102,10 +102,10 @@ namespace Summon3D.UI
             Debug.Log($"[BPUIManager] Start - BPUIManager开始初始化");
 
             // 获取我的队伍 - 使用单例
-            myTeam = Summon3D.Core.Singleton<BPManager>.Instance?.MyTeam ?? "left";
+            myTeam = BPManager.Instance?.MyTeam ?? "left";
             Debug.Log($"[BPUIManager] Start - 队伍: {myTeam}");
 
-            Debug.Log($"[BPUIManager] Start - BPManager.Instance是否为null: {Summon3D.Core.Singleton<BPManager>.Instance == null}");
+            Debug.Log($"[BPUIManager] Start - BPManager.Instance是否为null: {BPManager.Instance == null}");
 
             Debug.Log($"[BPUIManager] Start - currentPhaseText是否为null: {currentPhaseText == null}");
             Debug.Log($"[BPUIManager] Start - statusText是否为null: {statusText == null}");
@@ -114,14 +114,14 @@ namespace Summon3D.UI
             InitializeUI();
 
             // 主动获取并刷新初始BP状态
-            if (Summon3D.Core.Singleton<BPManager>.Instance != null && Summon3D.Core.Singleton<BPManager>.Instance.IsInBPPhase)
+            if (BPManager.Instance != null && BPManager.Instance.IsInBPPhase)
             {
                 Debug.Log($"[BPUIManager] Start - BP阶段已开始，立即更新UI");
                 RefreshBPUI();
             }
             else
             {
-                Debug.Log($"[BPUIManager] Start - BP阶段未开始，等待BP状态 (Instance: {Summon3D.Core.Singleton<BPManager>.Instance != null}, IsInBPPhase: {Summon3D.Core.Singleton<BPManager>.Instance?.IsInBPPhase})");
+                Debug.Log($"[BPUIManager] Start - BP阶段未开始，等待BP状态 (Instance: {BPManager.Instance != null}, IsInBPPhase: {BPManager.Instance?.IsInBPPhase})");
             }
 
             Debug.Log($"[BPUIManager] Start - BPUIManager初始化完成");
@@ -132,10 +132,9 @@ namespace Summon3D.UI
         /// </summary>
         private void RefreshBPUI()
         {
-            if (Summon3D.Core.Singleton<BPManager>.Instance != null)
+            if (BPManager.Instance != null)
             {
-                string[] allChars = Summon3D.Core.Singleton<BPManager>.Instance.GetAllCharacters();
-                allCharacters = new List<string>(allChars);
+                allCharacters = new List<string>(BPManager.Instance.GetAllCharacters());
                 ShowStatus("BP阶段进行中", Color.white);
                 Debug.Log($"[BPUIManager] UI刷新 - 可用角色数: {allCharacters.Count}");
             }
@@ -177,22 +176,22 @@ namespace Summon3D.UI
         private void RegisterBPEvents()
         {
             Debug.Log($"[BPUIManager] RegisterBPEvents - 开始注册BP事件");
-            if (Summon3D.Core.Singleton<BPManager>.Instance == null)
+            if (BPManager.Instance == null)
             {
                 Debug.LogError("[BPUIManager] RegisterBPEvents - BPManager.Instance为null，无法注册事件");
                 return;
             }
 
             Debug.Log("[BPUIManager] RegisterBPEvents - BPManager.Instance存在，开始注册事件");
-            Summon3D.Core.Singleton<BPManager>.Instance.OnBPStateReceived += OnBPStateReceived;
+            BPManager.Instance.OnBPStateReceived += OnBPStateReceived;
             Debug.Log("[BPUIManager] RegisterBPEvents - OnBPStateReceived事件已注册");
-            Summon3D.Core.Singleton<BPManager>.Instance.OnActionTurn += OnActionTurn;
+            BPManager.Instance.OnActionTurn += OnActionTurn;
             Debug.Log("[BPUIManager] RegisterBPEvents - OnActionTurn事件已注册");
-            Summon3D.Core.Singleton<BPManager>.Instance.OnMyTurnStarted += OnMyTurnStarted;
+            BPManager.Instance.OnMyTurnStarted += OnMyTurnStarted;
             Debug.Log("[BPUIManager] RegisterBPEvents - OnMyTurnStarted事件已注册");
-            Summon3D.Core.Singleton<BPManager>.Instance.OnBPSelection += OnBPSelection;
+            BPManager.Instance.OnBPSelection += OnBPSelection;
             Debug.Log("[BPUIManager] RegisterBPEvents - OnBPSelection事件已注册");
-            Summon3D.Core.Singleton<BPManager>.Instance.OnBPCompleted += OnBPCompleted;
+            BPManager.Instance.OnBPCompleted += OnBPCompleted;
             Debug.Log("[BPUIManager] RegisterBPEvents - OnBPCompleted事件已注册");
             Debug.Log("[BPUIManager] RegisterBPEvents - 所有BP事件注册完成");
         }

@@ -64,8 +64,7 @@ namespace Summon3D.UI
         private void DisplayResult()
         {
             // 判断玩家是否胜利
-            var battleManager = Singleton<BPManager>.Instance;
-            string myTeam = battleManager?.MyTeam ?? "left";
+            string myTeam = BPManager.Instance?.MyTeam ?? "left";
             bool isVictory = winner == myTeam;
             
             DisplayResultText(isVictory);

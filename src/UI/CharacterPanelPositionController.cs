@@ -309,7 +309,7 @@ namespace Summon3D.UI
             }
     
             // 先尝试从本地获取
-            var localData = Summon3D.Core.Singleton<Summon3D.Core.BattleDataManager>.Instance?.GetCharacter(heroID);
+            var localData = Summon3D.Core.BattleDataManager.Instance?.GetCharacter(heroID);
             if (localData != null)
             {
                 Debug.Log($"[CharacterPanelPositionController] 从本地获取到角色数据: {localData.displayName}");
@@ -344,7 +344,7 @@ namespace Summon3D.UI
             Debug.Log($"[CharacterPanelPositionController] 请求服务器获取角色详情: {heroID}");
             
             // 获取当前战斗ID
-            var battleId = Summon3D.Core.Singleton<Summon3D.Battle.BPManager>.Instance?.CurrentBattleId;
+            var battleId = Summon3D.Battle.BPManager.Instance?.CurrentBattleId;
             if (string.IsNullOrEmpty(battleId))
             {
                 Debug.LogWarning($"[CharacterPanelPositionController] 战斗ID为空，无法请求角色详情");
@@ -364,7 +364,7 @@ namespace Summon3D.UI
             Debug.Log($"[CharacterPanelPositionController] 请求服务器获取角色标记: {heroID}");
             
             // 获取当前战斗ID
-            var battleId = Summon3D.Core.Singleton<Summon3D.Battle.BPManager>.Instance?.CurrentBattleId;
+            var battleId = Summon3D.Battle.BPManager.Instance?.CurrentBattleId;
             if (string.IsNullOrEmpty(battleId))
             {
                 Debug.LogWarning($"[CharacterPanelPositionController] 战斗ID为空，无法请求角色标记");

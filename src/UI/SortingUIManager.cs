@@ -397,7 +397,7 @@ namespace Summon3D.UI
             // 切换到战斗场景
             Debug.Log("[SortingUIManager] 排序完成，开始加载战斗场景");
             
-            string myTeam = Summon3D.Core.Singleton<BPManager>.Instance?.MyTeam ?? "left";
+            string myTeam = BPManager.Instance?.MyTeam ?? "left";
             string battleId = data?.battleId;
             
             StartCoroutine(LoadBattleScene(battleId, myTeam));

@@ -7,9 +7,9 @@ namespace Summon3D.Socket.Handlers {
     public class BattleEndHandler : IMessageHandler {
         public void Handle(string json) {
             Debug.Log("🏆 战斗结束");
-            if (Core.Singleton<Core.BattleManager>.Instance != null)
+            if (Core.BattleManager.Instance != null)
             {
-                Core.Singleton<Core.BattleManager>.Instance.ProcessServerMessage(json);
+                Core.BattleManager.Instance.ProcessServerMessage(json);
             }
         }
 

@@ -413,7 +413,7 @@ public class CharacterPanelController : MonoBehaviour
             if (skillButtonImage != null && currentCharacterData != null)
             {
                 // 从技能图标管理器获取技能图标
-                Sprite skillIcon = Summon3D.Core.Singleton<SkillIconManager>.Instance?.GetSkillIcon(currentCharacterData.heroID);
+                Sprite skillIcon = SkillIconManager.Instance?.GetSkillIcon(currentCharacterData.heroID);
                 if (skillIcon != null)
                 {
                     skillButtonImage.sprite = skillIcon;
