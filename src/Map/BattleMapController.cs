@@ -473,7 +473,7 @@ namespace Summon3D.Map
         /// <summary>
         /// 触发攻击特效（斩击 + 击中）
         /// </summary>
-        /// <param name="attackerPositionId">攻击者位置ID（保留参数签名兼容性，不再使用）</param>
+        /// <param name="attackerPositionId">攻击者位置ID（未使用）</param>
         /// <param name="targetPositionId">目标位置ID</param>
         /// <param name="onComplete">动画完成回调</param>
         public void TriggerAttackEffects(int attackerPositionId, int targetPositionId, System.Action onComplete = null)

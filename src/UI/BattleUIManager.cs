@@ -1074,7 +1074,7 @@ namespace Summon3D.UI
         }
 
         /// <summary>
-        /// 播放攻击动画（使用新版本，显示详细攻击信息）
+        /// 播放攻击动画（显示详细攻击信息）
         /// </summary>
         public void PlayAttackAnimationWithEffects(AttackInfoData attackInfo, System.Action onAnimationComplete)
         {

@@ -322,7 +322,7 @@ namespace Summon3D.UI
         }
 
         /// <summary>
-        /// 从角色标记点击请求角色详情（新增入口）
+        /// 从角色标记点击请求角色详情
         /// </summary>
         public void RequestCharacterDetailsAndShow(string heroID, int positionX)
         {

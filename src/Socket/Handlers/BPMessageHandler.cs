@@ -331,7 +331,7 @@ namespace Summon3D.Socket.Handlers
         }
 
         /// <summary>
-        /// 处理角色排序已提交消息（新流程的确认响应）
+        /// 处理角色排序已提交消息（确认响应）
         /// 服务端用此消息确认收到客户端的角色排序提交
         /// </summary>
         private void HandleCharacterOrderSubmitted(string json)
@@ -340,7 +340,7 @@ namespace Summon3D.Socket.Handlers
         }
 
         /// <summary>
-        /// 处理准备状态更新消息（新流程）
+        /// 处理准备状态更新消息
         /// 服务端在两边都提交后发送此消息，通知双方显示准备状态
         /// </summary>
         private void HandlePrepareState(string json)
@@ -349,7 +349,7 @@ namespace Summon3D.Socket.Handlers
         }
 
         /// <summary>
-        /// 处理双方准备完成消息（新流程）
+        /// 处理双方准备完成消息
         /// 服务端检查排序和连消分配都完成后发送此消息
         /// </summary>
         private void HandlePrepareCompleted(string json)
