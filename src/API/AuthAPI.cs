@@ -241,18 +241,18 @@ namespace Summon3D.API
 
         private void HandleErrorResponse<T>(UnityWebRequest request, Action<APIResponse<T>> callback)
         {
-            string errorJson = request.error;
+            string errorMessage = request.error;
             try
             {
                 var apiResponse = JsonUtility.FromJson<APIResponse<object>>(request.downloadHandler.text);
                 if (apiResponse.error != null)
                 {
-                    errorJson = apiResponse.error.message;
+                    errorMessage = apiResponse.error.message;
                 }
             }
             catch {}
 
-            callback.Invoke(new APIResponse<T> { success = false, error = new APIError { message = errorJson } });
+            callback.Invoke(new APIResponse<T> { success = false, error = new APIError { message = errorMessage } });
         }
 
         public IEnumerator Post<T>(string url, string jsonBody, Action<APIResponse<T>> callback, string token = null)

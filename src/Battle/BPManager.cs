@@ -293,16 +293,16 @@ namespace Summon3D.Battle
                 }
 
                 var pickedArray = data.team == "left" ? bpState.pickedCharacters.left : bpState.pickedCharacters.right;
-                var list = new List<string>(pickedArray);
-                list.Add(data.characterId);
+                var pickedList = new List<string>(pickedArray);
+                pickedList.Add(data.characterId);
                 
                 if (data.team == "left")
                 {
-                    bpState.pickedCharacters.left = list.ToArray();
+                    bpState.pickedCharacters.left = pickedList.ToArray();
                 }
                 else
                 {
-                    bpState.pickedCharacters.right = list.ToArray();
+                    bpState.pickedCharacters.right = pickedList.ToArray();
                 }
 
                 var availableList = new List<string>(bpState.availableCharacters);

@@ -338,8 +338,7 @@ namespace Summon3D.Core
             if (sameValueCharacters.Count > 0)
             {
                 int minSpeed = sameValueCharacters[0].currentSpeed;
-                var sameSpeedCharacters = sameValueCharacters.FindAll(c => c.currentSpeed == minSpeed);
-                return sameSpeedCharacters;
+                return sameValueCharacters.FindAll(c => c.currentSpeed == minSpeed);
             }
 
             // 如果没有行动值也没有速度,返回原始列表(理论上不应该到达这里)

@@ -558,8 +558,7 @@ namespace Summon3D.Core
                 }
                 InitializeMapCharacters();
                 isMapInitialized = true;
-                List<CharacterBattleData> allCharacters = battleDataManager.GetAllCharacters();
-                battleUIManager.InitializeHealthBars(allCharacters);
+                battleUIManager.InitializeHealthBars(battleDataManager.GetAllCharacters());
                 battleUIManager.ShowBattleUI();
             }
         }
@@ -1411,13 +1410,13 @@ namespace Summon3D.Core
                     CharacterBattleData character = battleDataManager.GetCharacter(action.characterId);
                     if (character != null)
                     {
-                        int oldPositionId = character.positionX;
-                        int oldPositionIdY = character.positionY;
+                        int oldX = character.positionX;
+                        int oldY = character.positionY;
 
                         battleUIManager.UpdateCharacterPosition(
                             action.characterId,
-                            oldPositionId,
-                            oldPositionIdY,
+                            oldX,
+                            oldY,
                             action.targetX,
                             action.targetY
                         );
@@ -1505,7 +1504,7 @@ namespace Summon3D.Core
 
         private void UpdateActionBarUI(ActionBarData actionBarData)
         {
-            List<ActionBarItemData> charactersCopy = new List<ActionBarItemData>();
+            List<ActionBarItemData> actionBarCharacters = new List<ActionBarItemData>();
             foreach (var c in actionBarData.characters)
             {
                 if (c != null)
@@ -1513,7 +1512,7 @@ namespace Summon3D.Core
                     TeamSide team = c.team == "left" ? TeamSide.Left : TeamSide.Right;
                     float remainingGlobal = c.nextActionValue - actionBarData.globalActionValue;
                     Sprite avatar = CharacterAvatarManager.Instance?.GetAvatar(c.heroID);
-                    charactersCopy.Add(new ActionBarItemData
+                    actionBarCharacters.Add(new ActionBarItemData
                     {
                         heroID = c.heroID,
                         displayName = c.displayName,
@@ -1530,20 +1529,20 @@ namespace Summon3D.Core
             }
 
             Debug.Log($"[BattleManager] action_bar_updated 排序前:");
-            for (int i = 0; i < charactersCopy.Count; i++)
+            for (int i = 0; i < actionBarCharacters.Count; i++)
             {
-                var c = charactersCopy[i];
+                var c = actionBarCharacters[i];
                 float remainingGlobal = c.actionValue - c.currentGlobalValue;
                 Debug.Log($"[BattleManager] [{i}] {c.displayName}: 剩余行动值={remainingGlobal:F3}, 速度={c.currentSpeed}, 队伍={c.team}, 优先权={c.priority}");
             }
 
-            charactersCopy.Sort((a, b) =>
+            actionBarCharacters.Sort((a, b) =>
             {
-                bool isCurrentTurnA = (a.currentSpeed > 0 || a.isCurrentTurn);
-                bool isCurrentTurnB = (b.currentSpeed > 0 || b.isCurrentTurn);
+                bool canActA = (a.currentSpeed > 0 || a.isCurrentTurn);
+                bool canActB = (b.currentSpeed > 0 || b.isCurrentTurn);
 
-                if (isCurrentTurnA && !isCurrentTurnB) return -1;
-                if (!isCurrentTurnA && isCurrentTurnB) return 1;
+                if (canActA && !canActB) return -1;
+                if (!canActA && canActB) return 1;
 
                 float remainingGlobalA = a.actionValue - a.currentGlobalValue;
                 float remainingGlobalB = b.actionValue - b.currentGlobalValue;
@@ -1561,14 +1560,14 @@ namespace Summon3D.Core
             });
 
             Debug.Log($"[BattleManager] action_bar_updated 排序后:");
-            for (int i = 0; i < charactersCopy.Count; i++)
+            for (int i = 0; i < actionBarCharacters.Count; i++)
             {
-                var c = charactersCopy[i];
+                var c = actionBarCharacters[i];
                 float remainingGlobal = c.actionValue - c.currentGlobalValue;
                 Debug.Log($"[BattleManager] [{i}] {c.displayName}: 剩余行动值={remainingGlobal:F3}, 速度={c.currentSpeed}, 队伍={c.team}");
             }
 
-            battleUIManager.ShowActionBar(charactersCopy);
+            battleUIManager.ShowActionBar(actionBarCharacters);
         }
 
         private void HandleSelectActionCharacter(string data)
@@ -1890,10 +1889,7 @@ namespace Summon3D.Core
                 return;
             }
 
-            List<CharacterBattleData> leftTeam = battleDataManager.GetLeftTeam();
-            List<CharacterBattleData> rightTeam = battleDataManager.GetRightTeam();
-
-            battleUIManager.UpdateMapCharacters(leftTeam, rightTeam);
+            battleUIManager.UpdateMapCharacters(battleDataManager.GetLeftTeam(), battleDataManager.GetRightTeam());
             Debug.Log("[BattleManager] 地图角色显示已初始化");
         }
 
@@ -1903,8 +1899,7 @@ namespace Summon3D.Core
             if (EnsureBattleUIManager())
             {
                 InitializeMapCharacters();
-                List<CharacterBattleData> allCharacters = battleDataManager.GetAllCharacters();
-                battleUIManager.InitializeHealthBars(allCharacters);
+                battleUIManager.InitializeHealthBars(battleDataManager.GetAllCharacters());
                 battleUIManager.ShowBattleUI();
                 Debug.Log("[BattleManager] 延迟初始化战斗UI完成");
             }

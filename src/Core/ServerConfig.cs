@@ -24,13 +24,13 @@ namespace Summon3D.Core
         private string Host => (useCloudServer ? cloudHost : localHost) + ":" + port;
 
         // 云端服务器走加密连接（https/wss），本机服务器不出本机
-        private string Secure => useCloudServer ? "s" : "";
+        private string SchemeSuffix => useCloudServer ? "s" : "";
 
-        public string GetHttpBaseUrl() => "http" + Secure + "://" + Host + "/api/v1";
+        public string GetHttpBaseUrl() => "http" + SchemeSuffix + "://" + Host + "/api/v1";
 
-        public string GetWebSocketUrl() => "ws" + Secure + "://" + Host + "/ws";
+        public string GetWebSocketUrl() => "ws" + SchemeSuffix + "://" + Host + "/ws";
 
-        public string GetHealthCheckUrl() => "http" + Secure + "://" + Host + "/health";
+        public string GetHealthCheckUrl() => "http" + SchemeSuffix + "://" + Host + "/health";
 
         public void SetUseCloudServer(bool useCloud)
         {

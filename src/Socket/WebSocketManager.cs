@@ -266,10 +266,9 @@ namespace Summon3D
             {
                 Debug.Log($"[WebSocket] 发送websocket_ready消息");
                 
-                var timestamp = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 var message = new WebSocketReadyMessage
                 {
-                    timestamp = timestamp
+                    timestamp = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 };
                 
                 await Send(message);

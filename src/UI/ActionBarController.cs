@@ -224,7 +224,7 @@ namespace Summon3D.UI
             }
             
             // 移除不在列表中的项（角色死亡等情况）
-            List<string> currentHeroIDs = new List<string>();
+            List<string> heroIDsToRemove = new List<string>();
             foreach (var kvp in actionBarItemDict)
             {
                 // 检查是否在当前数据中
@@ -240,12 +240,12 @@ namespace Summon3D.UI
                 
                 if (!found)
                 {
-                    currentHeroIDs.Add(kvp.Key);
+                    heroIDsToRemove.Add(kvp.Key);
                 }
             }
             
             // 移除不存在的角色
-            foreach (string heroID in currentHeroIDs)
+            foreach (string heroID in heroIDsToRemove)
             {
                 RemoveActionBarItem(heroID);
             }
@@ -388,9 +388,6 @@ namespace Summon3D.UI
             {
                 if (characterData.isAlive && characterData.currentSpeed > 0)
                 {
-                    // 角色头像（未设置）
-                    Sprite characterSprite = null;
-                    
                     characterDataList.Add(new ActionBarItemData
                     {
                         heroID = characterData.heroID,
@@ -401,7 +398,7 @@ namespace Summon3D.UI
                         currentSpeed = characterData.currentSpeed,
                         priority = priority,
                         isCurrentTurn = characterData.heroID == currentTurnHeroID,
-                        characterSprite = characterSprite
+                        characterSprite = null // 角色头像（未设置）
                     });
                 }
             }

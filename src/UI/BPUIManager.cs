@@ -149,9 +149,9 @@ namespace Summon3D.UI
             {
                 if (data.button == null) continue;
 
-                int buttonNumber = data.number - 1;
-                int row = buttonNumber / charactersPerRow;
-                int col = buttonNumber % charactersPerRow;
+                int gridIndex = data.number - 1;
+                int row = gridIndex / charactersPerRow;
+                int col = gridIndex % charactersPerRow;
 
                 float x = startPosition.x + col * xOffsetPerCharacter;
                 float y = startPosition.y + row * yOffsetPerRow;

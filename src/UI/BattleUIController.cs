@@ -112,9 +112,9 @@ namespace Summon3D.UI
             else
             {
                 // 检查是否未掉血（目标宽度不小于TEMP血条宽度）
-                bool isAtFullHealth = targetWidth >= tempHealthRectTransform.sizeDelta.x;
+                bool isNotLosingHealth = targetWidth >= tempHealthRectTransform.sizeDelta.x;
                 
-                if (isAtFullHealth)
+                if (isNotLosingHealth)
                 {
                     // 未掉血时，停止动画并立即更新
                     if (healthAnimationCoroutine != null)
@@ -165,8 +165,6 @@ namespace Summon3D.UI
             
             float elapsed = 0f;
             float duration = 0.9f; // 动画持续时间0.9秒
-            float initialWidth = startWidth;
-            
             while (elapsed < duration)
             {
                 elapsed += Time.deltaTime;
@@ -174,7 +172,7 @@ namespace Summon3D.UI
                 
                 // ease-out二次曲线（开始快，结束时变慢）
                 float easeOutT = 1f - (1f - t) * (1f - t);
-                float currentWidth = Mathf.Lerp(initialWidth, targetWidth, easeOutT);
+                float currentWidth = Mathf.Lerp(startWidth, targetWidth, easeOutT);
                 
                 if (tempHealthRectTransform != null)
                 {
@@ -321,15 +319,15 @@ namespace Summon3D.UI
 
             for (int i = 0; i < healthBarNames.Length; i++)
             {
-                string name = healthBarNames[i];
+                string healthBarName = healthBarNames[i];
                 
                 // 解析名称获取positionId
-                int hp = int.Parse(name[0].ToString()); // 第一位数字
-                int position = int.Parse(name[1].ToString()); // 第二位数字
-                int positionId = 3 * hp + position; // 转换为positionId（0-14）
+                int x = int.Parse(healthBarName[0].ToString()); // 第一位数字
+                int y = int.Parse(healthBarName[1].ToString()); // 第二位数字
+                int positionId = 3 * x + y; // 转换为positionId（0-14）
 
                 // 查找对应的子对象
-                Transform child = healthBarsParent.Find(name);
+                Transform child = healthBarsParent.Find(healthBarName);
                 if (child != null)
                 {
                     var healthBarData = new HealthBarData();
@@ -343,7 +341,7 @@ namespace Summon3D.UI
                 }
                 else
                 {
-                    Debug.LogWarning($"[BattleUIController] 未找到血条对象: {name}");
+                    Debug.LogWarning($"[BattleUIController] 未找到血条对象: {healthBarName}");
                 }
             }
 

@@ -482,11 +482,10 @@ namespace Summon3D.UI
                 int offsetX = pos.x - centerX;
                 int offsetY = pos.y - centerY;
                 
-                PositionOffset relativePos = new PositionOffset(){
+                relativePositions.Add(new PositionOffset(){
                     offsetX = offsetX,
                     offsetY = offsetY
-                };
-                relativePositions.Add(relativePos);
+                });
             }
             
             return relativePositions;

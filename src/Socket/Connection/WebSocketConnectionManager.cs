@@ -126,10 +126,10 @@ namespace Summon3D.Socket
             // 连接意外断开时自动重连（正常关闭时不重连）
             if (code != WebSocketCloseCode.Normal && _reconnectAttempts < MAX_RECONNECT_ATTEMPTS)
             {
-                var coroutine = UnityEngine.Object.FindObjectOfType<MonoBehaviour>();
-                if (coroutine != null)
+                var coroutineHost = UnityEngine.Object.FindObjectOfType<MonoBehaviour>();
+                if (coroutineHost != null)
                 {
-                    coroutine.StartCoroutine(AttemptReconnect());
+                    coroutineHost.StartCoroutine(AttemptReconnect());
                 }
             }
             else if (code != WebSocketCloseCode.Normal)

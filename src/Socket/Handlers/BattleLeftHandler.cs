@@ -9,8 +9,7 @@ namespace Summon3D.Socket.Handlers {
             var manager = WebSocketManager.Instance;
             if (manager != null)
             {
-                var battleId = manager.CurrentBattleId;
-                Debug.Log($"🏠 已离开战斗房间: {battleId}");
+                Debug.Log($"🏠 已离开战斗房间: {manager.CurrentBattleId}");
             }
         }
 
