@@ -61,7 +61,7 @@ public class Hero
     public HeroDef Def;
     public string Team;
     public int X, Y, Hp;
-    public double Next;
+    public double NextActionValue;
     public int Turns;
     public bool Dead;
     public List<(int dx, int dy)> Move, Attack;
@@ -72,7 +72,7 @@ public class Hero
     {
         Def = def; Team = team; X = x; Y = y; Hp = def.Health;
         Move = Roster.MoveRange(def.Kind); Attack = Roster.AttackRange(def.Kind);
-        Next = Delay;
+        NextActionValue = Delay;
     }
 
     object Stats(int health) => new
@@ -90,7 +90,7 @@ public class Hero
         currentStats = Stats(Hp),
         baseStats = Stats(Def.Health),
         actionValue = Delay,
-        nextActionGlobalValue = Next,
+        nextActionGlobalValue = NextActionValue,
         extraTurnCount = 0,
         isDead = Dead,
         skills = new[] { new { skillName = Def.Skill, description = Def.SkillText, skillTypes = new[] { Def.Kind == "archer" || Def.Kind == "mage" ? "ranged" : "melee" } } },
@@ -124,7 +124,7 @@ public class Battle
     public Hero Current;                            // whose turn it is, awaiting an action
     public List<Hero> Choice;                       // the user's heroes due together, awaiting select_character
     public int TurnCount;
-    public double Global;
+    public double GlobalActionValue;
     public string Winner;
 
     public bool StepIsBan => Step <= BanOrder.Length;
@@ -140,7 +140,7 @@ public class Battle
     public void BuildTeams()
     {
         Heroes.Clear();
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < Slots.Length; i++)
         {
             Heroes.Add(new Hero(Roster.Get(LeftOrder[i]), Me, Slots[i].x, Slots[i].y));
             Heroes.Add(new Hero(Roster.Get(RightOrder[i]), Bot, Width - 1 - Slots[i].x, Slots[i].y));
@@ -159,7 +159,7 @@ public class Battle
                 left = Heroes.Where(h => h.Team == Me).Select(h => h.Json()),
                 right = Heroes.Where(h => h.Team == Bot).Select(h => h.Json()),
             },
-            actionState = new { globalActionValue = Global, currentRound = 1 + (int)(Global / 100), priority = Me },
+            actionState = new { globalActionValue = GlobalActionValue, currentRound = 1 + (int)(GlobalActionValue / 100), priority = Me },
             mapState = new { width = Width, height = Height },
         },
     };
@@ -171,9 +171,6 @@ public static class Game
     static int battleCounter;
 
     // ---------- reading the client's messages ----------
-
-    static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     static int Int(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int i) ? i : 0;
@@ -191,7 +188,7 @@ public static class Game
         JsonElement root;
         try { root = JsonDocument.Parse(text).RootElement; }
         catch (JsonException) { Log.LogInformation("ws <- (not JSON, ignored) from {User}", u.Name); return; }
-        string type = Str(root, "type");
+        string type = Http.Str(root, "type");
         Log.LogInformation("ws <- {Type} from {User}", type ?? "(no type)", u.Name);
         if (type == null) return;                   // e.g. "{}": tolerated, nothing to answer
         JsonElement d = Obj(root, "data");
@@ -201,16 +198,16 @@ public static class Game
             case "websocket_ready":
                 u.Send("websocket_ready_confirmed", new { userId = u.Id, username = u.Name, message = "WebSocket ready", timestamp = Now() });
                 break;
-            case "join_matchmaking": JoinMatchmaking(u, Str(d, "queueId")); break;
+            case "join_matchmaking": JoinMatchmaking(u, Http.Str(d, "queueId")); break;
             case "leave_matchmaking":
-                string queueId = Str(d, "queueId") ?? u.QueueId;
+                string queueId = Http.Str(d, "queueId") ?? u.QueueId;
                 u.LeaveQueue();
                 u.Send("matchmaking_left", new { queueId, message = "Left the matchmaking queue" });
                 break;
-            case "join_battle": JoinBattle(u, Str(d, "battleId")); break;
+            case "join_battle": JoinBattle(u, Http.Str(d, "battleId")); break;
             case "bp_action": BpAction(u, d); break;
             case "submit_character_order": SubmitOrder(u, d); break;
-            case "ready_for_battle": ReadyForBattle(u, Str(d, "battleId")); break;
+            case "ready_for_battle": ReadyForBattle(u, Http.Str(d, "battleId")); break;
             case "execute_action": ExecuteAction(u, d); break;
             case "select_character": SelectCharacter(u, d); break;
             case "request_character_details": CharacterDetails(u, d); break;
@@ -313,7 +310,7 @@ public static class Game
 
     static void BpAction(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), team = Str(d, "team"), action = Str(d, "action"), id = Str(d, "characterId");
+        string battleId = Http.Str(d, "battleId"), team = Http.Str(d, "team"), action = Http.Str(d, "action"), id = Http.Str(d, "characterId");
         var b = FindBattle(u, battleId);
         string error =
             b == null ? "Battle not found: " + battleId :
@@ -360,7 +357,7 @@ public static class Game
 
     static void SubmitOrder(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), team = Str(d, "team");
+        string battleId = Http.Str(d, "battleId"), team = Http.Str(d, "team");
         string[] order = StrArray(d, "characterOrder");
         var b = FindBattle(u, battleId);
         var mine = b?.Picked[Battle.Me];
@@ -407,8 +404,8 @@ public static class Game
         while (!CheckEnd(u, b))
         {
             var living = b.Heroes.Where(h => !h.Dead).ToList();
-            double min = living.Min(h => h.Next);
-            var due = living.Where(h => h.Next - min < 1e-6).ToList();
+            double min = living.Min(h => h.NextActionValue);
+            var due = living.Where(h => h.NextActionValue - min < 1e-6).ToList();
             string team = due.Any(h => h.Team == Battle.Me) ? Battle.Me : Battle.Bot;   // the left team has priority on ties
             var ofTeam = due.Where(h => h.Team == team).ToList();
             if (team == Battle.Me && ofTeam.Count > 1)
@@ -435,7 +432,7 @@ public static class Game
     {
         b.Choice = null;
         b.Current = h;
-        b.Global = h.Next;
+        b.GlobalActionValue = h.NextActionValue;
         b.TurnCount++;
         h.Turns++;
         SendTurnStart(u, b, h);
@@ -443,7 +440,7 @@ public static class Game
 
     static void SendTurnStart(User u, Battle b, Hero h)
     {
-        u.Send("turn_start", new { battleId = b.Id, character = h.Json(), turnCount = b.TurnCount, needsPlayerSelection = false, globalActionValue = b.Global });
+        u.Send("turn_start", new { battleId = b.Id, character = h.Json(), turnCount = b.TurnCount, needsPlayerSelection = false, globalActionValue = b.GlobalActionValue });
         SendActionBar(u, b);
     }
 
@@ -451,13 +448,13 @@ public static class Game
     static void SendActionBar(User u, Battle b) => u.Send("action_bar_updated", new
     {
         battleId = b.Id,
-        globalActionValue = b.Global,
+        globalActionValue = b.GlobalActionValue,
         priority = Battle.Me,
         currentTurn = b.TurnCount,
-        characters = b.Heroes.Where(h => !h.Dead).OrderBy(h => h.Next).ThenBy(h => h.Team == Battle.Me ? 0 : 1).Select(h => new
+        characters = b.Heroes.Where(h => !h.Dead).OrderBy(h => h.NextActionValue).ThenBy(h => h.Team == Battle.Me ? 0 : 1).Select(h => new
         {
             heroID = h.Id, displayName = h.Def.Name, team = h.Team, speed = h.Def.Speed,
-            actionValue = h.Delay, nextActionValue = h.Next, turns = h.Turns, position = new { x = h.X, y = h.Y },
+            actionValue = h.Delay, nextActionValue = h.NextActionValue, turns = h.Turns, position = new { x = h.X, y = h.Y },
         }),
     });
 
@@ -491,9 +488,9 @@ public static class Game
 
     static void ExecuteAction(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), characterId = Str(d, "characterId");
+        string battleId = Http.Str(d, "battleId"), characterId = Http.Str(d, "characterId");
         var a = Obj(d, "action");
-        string type = Str(a, "type");
+        string type = Http.Str(a, "type");
         int x = Int(a, "targetX"), y = Int(a, "targetY");
         var b = FindBattle(u, battleId);
         var h = b?.Current;
@@ -556,14 +553,14 @@ public static class Game
                 targetInfo = new { heroID = target.Id, healthBefore = before, healthAfter = target.Hp, maxHealth = target.Def.Health, damageDealt = before - target.Hp },
             },
         });
-        h.Next = b.Global + h.Delay;
+        h.NextActionValue = b.GlobalActionValue + h.Delay;
         b.Current = null;
         u.Send("turn_end", new { battleId = b.Id, characterId = h.Id, turnCount = b.TurnCount, damage });
     }
 
     static void SelectCharacter(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), characterId = Str(d, "characterId");
+        string battleId = Http.Str(d, "battleId"), characterId = Http.Str(d, "characterId");
         var b = FindBattle(u, battleId);
         var h = b?.Choice?.FirstOrDefault(c => c.Id == characterId);
         string error =
@@ -582,7 +579,7 @@ public static class Game
 
     static void CharacterDetails(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), characterId = Str(d, "characterId");
+        string battleId = Http.Str(d, "battleId"), characterId = Http.Str(d, "characterId");
         var b = FindBattle(u, battleId);
         var h = FindHero(b, characterId);
         if (h == null) { u.Send("character_details", new { battleId, error = b == null ? "Battle not found: " + battleId : "Hero not in this battle: " + characterId }); return; }
@@ -591,7 +588,7 @@ public static class Game
 
     static void CharacterMarkers(User u, JsonElement d)
     {
-        string battleId = Str(d, "battleId"), characterId = Str(d, "characterId");
+        string battleId = Http.Str(d, "battleId"), characterId = Http.Str(d, "characterId");
         var b = FindBattle(u, battleId);
         var h = FindHero(b, characterId);
         if (h == null) { u.Send("error", new { error = b == null ? "Battle not found: " + battleId : "Hero not in this battle: " + characterId }); return; }

@@ -76,7 +76,7 @@ namespace NativeWebSocket
                     while (!result.EndOfMessage);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        code = (WebSocketCloseCode)(int)(result.CloseStatus ?? WebSocketCloseStatus.NormalClosure);
+                        code = (WebSocketCloseCode)(result.CloseStatus ?? WebSocketCloseStatus.NormalClosure);
                         break;
                     }
                     byte[] data = message.ToArray();

@@ -18,7 +18,7 @@ namespace UnityEngine
         private static readonly List<(MonoBehaviour owner, string method, float time)> invokes = new List<(MonoBehaviour, string, float)>();
         private static readonly List<(Object target, float time)> destroyQueue = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly LoopContext context = new LoopContext();
+        private static readonly UnitySynchronizationContext context = new UnitySynchronizationContext();
         private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         private static string pendingScene;
 
@@ -376,7 +376,7 @@ namespace UnityEngine
         }
 
         /// <summary>Unity's UnitySynchronizationContext: await continuations come back to the loop's thread.</summary>
-        private sealed class LoopContext : SynchronizationContext
+        private sealed class UnitySynchronizationContext : SynchronizationContext
         {
             private readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
 

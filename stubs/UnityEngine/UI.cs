@@ -164,18 +164,18 @@ namespace TMPro
     {
         public class OnChangeEvent : UnityEvent<string> { }
 
-        private string value = "";
+        private string currentText = "";
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public string text
         {
-            get => value;
+            get => currentText;
             set
             {
                 string next = value ?? "";
-                if (this.value == next) return;
-                this.value = next;
+                if (currentText == next) return;
+                currentText = next;
                 onValueChanged.Invoke(next);
             }
         }
