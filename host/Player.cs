@@ -69,7 +69,7 @@ namespace Summon3D.Host
             return screen.ToString();
         }
 
-        private static bool Print(GameObject go, int depth, StringBuilder screen)
+        private static void Print(GameObject go, int depth, StringBuilder screen)
         {
             var below = new StringBuilder();
             foreach (Transform child in go.transform)
@@ -77,10 +77,9 @@ namespace Summon3D.Host
                 if (child.gameObject.activeInHierarchy) Print(child.gameObject, depth + 1, below);
             }
             string shown = Describe(go);
-            if (shown.Length == 0 && below.Length == 0) return false;
+            if (shown.Length == 0 && below.Length == 0) return;
             screen.Append(' ', depth * 2).Append(go.name).Append(shown).AppendLine();
             screen.Append(below);
-            return true;
         }
 
         private static string Describe(GameObject go)

@@ -80,7 +80,7 @@ namespace Summon3D.Host
                 configs.Add(new Map.PositionConfig { parent = position.transform });
             }
             Set(map, "positionConfigs", configs);
-            Set(map, "characterSprites", Enumerable.Range(1, 16).Select(id => (Sprite)Blank(typeof(Sprite), id.ToString())).ToList());
+            Set(map, "characterSprites", Enumerable.Range(1, Heroes.Length).Select(id => (Sprite)Blank(typeof(Sprite), id.ToString())).ToList());
 
             // Turn status panels, each with its caption.
             foreach (var (field, caption) in new[] { ("playerTurnPanel", "我方正在行动"), ("enemyTurnPanel", "等待敌方行动"),
